@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using BRIDATOMirf; 
+using System.Drawing;
+
+
+namespace MIRF.Mirf
+{
+    /// <summary>
+    /// Orders piece-number candidates by the gap to their keyword. The smaller gap sorts first.
+    /// </summary>
+    class ComparerPiecesDistance : IComparer<positionMotPiece>
+    {
+        /// <summary>
+        /// Measures the gap between box edges, not centres. Boxes 40 and 20 wide with centres 100
+        /// apart on one line give 100 - 30 = 70. Overlapping boxes give 0, and the halves are
+        /// integer divisions.
+        /// </summary>
+        public double TrouvePlusProche(positionMotPiece mot)
+        {
+            int distance;
+            Rectangle mot1 = new Rectangle(mot.left, mot.top, mot.right - mot.left, mot.bottom - mot.top);
+            Rectangle mot2 = new Rectangle(mot.motClef.left, mot.motClef.top, mot.motClef.right - mot.motClef.left, mot.motClef.bottom - mot.motClef.top);
+
+            int delta_x = Math.Abs(mot2.X + mot2.Width / 2 - (mot1.X + mot1.Width / 2));
+            int delta_y = Math.Abs(mot2.Y + mot2.Height / 2 - (mot1.Y + mot1.Height / 2));
+
+            // Si le deuxième mot est dans la même colonne que le premier
+            if (delta_x < (mot1.Width + mot2.Width) / 2 && delta_y >= (mot1.Height + mot2.Height) / 2)
+                distance = delta_y - (mot1.Height + mot2.Height) / 2;
+            // Si le 2ème mot est dans la même ligne que le premier
+            else if (delta_x >= (mot1.Width + mot2.Width) / 2 && delta_y < (mot1.Height + mot2.Height) / 2)
+                distance = delta_x - (mot1.Width + mot2.Width) / 2;
+            else if (delta_x >= (mot1.Width + mot2.Width) / 2 && delta_y >= (mot1.Height + mot2.Height) / 2)
+            {
+                int dx = delta_x - (mot1.Width + mot2.Width) / 2;
+                int dy = delta_y - (mot1.Height + mot2.Height) / 2;
+                distance = (int)Math.Sqrt(dx * dx + dy * dy);
+            }
+            else
+                distance = 0;
+
+            // On s'éloigne si ce n'est pas sur la droite
+            if (mot.motClef.direction != directionRecherche.Droite)
+                distance *= 6;
+
+            return distance;
+        }
+
+
+        /// <summary>
+        /// Only candidates whose keywords share the same nbocrdebut are ranked. A missing keyword
+        /// or a different nbocrdebut counts as equal.
+        /// </summary>
+        public int Compare(positionMotPiece x, positionMotPiece y)
+        {
+            if (x.motClef == null || y.motClef == null)
+                return 0;
+            if (x.motClef.nbocrdebut != y.motClef.nbocrdebut)
+                return 0;
+
+            double xx = TrouvePlusProche(x);
+            double yy = TrouvePlusProche(y);
+
+            if (xx > yy)
+                return 1;
+            else if (xx < yy)
+                return -1;
+            else
+                return 0;
+        }
+    }
+}
