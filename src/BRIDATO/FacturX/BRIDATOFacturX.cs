@@ -132,7 +132,7 @@ namespace BRIDATO.FacturX
                         String dateFactureX = this.GetTexteXML("//rsm:ExchangedDocument//ram:IssueDateTime//udt:DateTimeString");
                         if (dateFactureX.Equals("") == false)
                         {
-                            dateEmission =BRIDATODate.DateChaineVersDateTime(dateFactureX, BRIDATODate.Format.AAAAMMJJ);
+                            dateEmission =BRIDATODate.DateChaineVersDateTime(dateFactureX, BRIDATODate.Format.FORMATAAAAMMJJ);
                         }
                     }
                     catch

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
-using MIRF.BRIDATOMirf;
+using static MIRF.BRIDATOMirf;
 using BRIDATO.Util;
 
 
@@ -602,7 +602,7 @@ namespace BRIDATO.LecutreXML
 
             // On a purchase invoice the third party is the seller; on any other nature it is the
             // buyer.
-            if (natureFacture == BRIDATONatureFactureXML.ACHAT)
+            if (natureFacture == BRIDATONatureFactureXML.Achat)
             {
                 if (!string.IsNullOrEmpty(vendeurID))
                 {

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using BRIDATO.Util.ACDOCR;
-using BRIDATOMirf;
+using static BRIDATO.Util.ACDOCR;
+using static MIRF.BRIDATOMirf;
 using MIRF.Mirf.Modules;
-using positionMotDate = BRIDATOMirf.positionMotDate;
+using positionMotDate = MIRF.BRIDATOMirf.positionMotDate;
 
 namespace MIRF.Mirf
 {

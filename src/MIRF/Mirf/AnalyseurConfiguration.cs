@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BRIDATOMirf;
-using ACDSQL;
+using static MIRF.BRIDATOMirf;
 
 namespace MIRF.Mirf
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BRIDATOMirf;
+using static MIRF.BRIDATOMirf;
 
 namespace MIRF.Mirf
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BRIDATOMirf; 
+using static MIRF.BRIDATOMirf; 
 using System.Drawing;
 
 

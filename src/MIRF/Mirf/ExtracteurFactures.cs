@@ -1,5 +1,5 @@
 using BRIDATO.Util;
-using BRIDATO.Util.ACDOCR;
+using static BRIDATO.Util.ACDOCR;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,4 +1,4 @@
-using BRIDATOMirf;
+using static MIRF.BRIDATOMirf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -120,9 +120,9 @@ namespace MIRF.Mirf.Modules
                         // known direction. A type whose own direction is Inconnu then falls into
                         // the Bas branch, not both.
                         if (Analyseur.tiersencours != null && typeRecherche != typeMontantRecherche.Unknow
-                            && (Analyseur.tiersencours.intelligence.directionTTC != directionRecherche.Inconnu
-                                || Analyseur.tiersencours.intelligence.directionHT != directionRecherche.Inconnu
-                                || Analyseur.tiersencours.intelligence.directionTVA != directionRecherche.Inconnu))
+                            && (Analyseur.tiersencours.intelligence.directionTTC != directionRecherche.Unknow
+                                || Analyseur.tiersencours.intelligence.directionHT != directionRecherche.Unknow
+                                || Analyseur.tiersencours.intelligence.directionTVA != directionRecherche.Unknow))
                         {
                             foreach (var positionMot in positionsMots)
                             {

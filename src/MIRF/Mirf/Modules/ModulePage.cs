@@ -1,4 +1,4 @@
-using BRIDATOMirf;
+using static MIRF.BRIDATOMirf;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;

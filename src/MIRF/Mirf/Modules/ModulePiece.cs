@@ -1,6 +1,4 @@
-using BRIDATO.Util.BRIDATOSql.Helper;
-using BRIDATOMirf;
-using BRIDATOMirf.Parameters;
+using static MIRF.BRIDATOMirf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -94,7 +92,7 @@ namespace MIRF.Mirf.Modules
                             {
                                 // When the supplier has a learned search direction, only that
                                 // direction is tried and the results are flagged as learned.
-                                if (Analyseur.tiersencours?.intelligence != null && Analyseur.tiersencours.intelligence.directionPiece != directionRecherche.Sans)
+                                if (Analyseur.tiersencours?.intelligence != null && Analyseur.tiersencours.intelligence.directionPiece != directionRecherche.Unknow)
                                 {
                                     RecoPieceVersDirection(motTrouve, motPiece, Analyseur.tiersencours.intelligence.directionPiece, true);
                                 }
@@ -134,7 +132,7 @@ namespace MIRF.Mirf.Modules
             {
                 // The supplier's fixed zone is used only when no direction was learned or when the
                 // keyword search found nothing.
-                if (Analyseur.tiersencours.intelligence.directionPiece == directionRecherche.Sans || Data.Pieces.Count <= 0)
+                if (Analyseur.tiersencours.intelligence.directionPiece == directionRecherche.Unknow || Data.Pieces.Count <= 0)
                 {
                     //retrouve t'on la pièce grâce à notre zone fixe 
                     BRIDATOMirf.positionMot candidatZoneFixe = Analyseur.GetTexte(Analyseur.tiersencours.Piece);

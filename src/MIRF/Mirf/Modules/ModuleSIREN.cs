@@ -1,6 +1,6 @@
 using BRIDATO.Util;
-using BRIDATO.Util.ACDOCR;
-using BRIDATOMirf;
+using static BRIDATO.Util.ACDOCR;
+using static MIRF.BRIDATOMirf;
 using System;
 using System.Collections.Generic;
 using System.Data;

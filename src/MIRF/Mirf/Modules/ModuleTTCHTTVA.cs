@@ -1,5 +1,5 @@
 using BRIDATO.Util;
-using BRIDATOMirf;
+using static MIRF.BRIDATOMirf;
 using System;
 using System.Collections.Generic;
 using System.Linq;

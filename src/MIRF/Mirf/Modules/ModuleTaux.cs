@@ -1,5 +1,5 @@
-using BRIDATO.Util.ACDOCR;
-using BRIDATOMirf;
+using static BRIDATO.Util.ACDOCR;
+using static MIRF.BRIDATOMirf;
 using System;
 using System.Linq;
 using System.Text;
