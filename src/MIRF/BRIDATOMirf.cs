@@ -210,10 +210,10 @@ namespace MIRF
                 {
                     if (_analyseur.Configuration.MotsTTC.Count == 1)
                     {
-                        var posMot = _analyseur.RechMotCle(_analyseur.Configuration.MotsTTC.First(), false)[0];
+                        var posMot = _analyseur.RechMotCle(_analyseur.Configuration.MotsTTC.First(), false).FirstOrDefault();
 
                         if (posMot != null)
-                            mot = ClefProbable.OrderBy(X => Utils.CalculDistance(X, posMot)).First();
+                            mot = ClefProbable.OrderBy(X => Utils.CalculDistance(X, posMot)).FirstOrDefault();
                     }
 
                 }
@@ -472,9 +472,9 @@ namespace MIRF
             int marge = 10;
 
             var motGauche = GetMotComplet(_analyseur.GetTexte(cible.left - largeur - marge, cible.top, cible.left, cible.bottom, marge));
-            var motBas = GetMotComplet(_analyseur.GetTexte(cible.left, cible.top + hauteur + marge, cible.right, cible.top, marge));
+            var motBas = GetMotComplet(_analyseur.GetTexte(cible.left, cible.bottom, cible.right, cible.bottom + hauteur + marge, marge));
             var motDroite = GetMotComplet(_analyseur.GetTexte(cible.right, cible.top, cible.right + largeur + marge, cible.bottom, marge));
-            var motHaut = GetMotComplet(_analyseur.GetTexte(cible.left, cible.bottom, cible.right, cible.bottom - hauteur - marge, marge));
+            var motHaut = GetMotComplet(_analyseur.GetTexte(cible.left, cible.top - hauteur - marge, cible.right, cible.top, marge));
 
             voisins[0] = motBas;
             voisins[1] = motDroite;
@@ -1161,6 +1161,8 @@ namespace MIRF
             }
 
         }
+        [XmlInclude(typeof(PositionMotPage))]
+        [XmlInclude(typeof(positionMotPiece))]
         public class positionMot : IEquatable<positionMot>
         {
             public int nbocrdebut;

@@ -44,6 +44,7 @@ namespace MIRF
                 Telephone = temp;
             }
             Siren = factureMirf.Sirens?.FirstOrDefault()?.text ?? string.Empty;
+            Emails = factureMirf.Emails?.FirstOrDefault()?.text ?? string.Empty;
             TVAIntracommunautaire = factureMirf.TVAIntracomms?.FirstOrDefault()?.text ?? string.Empty;
             Piece = factureMirf.Piece?.text ?? string.Empty;
             // A missing date gives DateTime.MinValue, not null.

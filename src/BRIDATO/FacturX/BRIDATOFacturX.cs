@@ -276,6 +276,7 @@ namespace BRIDATO.FacturX
                 // The single-rate fallback stores the net total as text in cents, without integer
                 // rounding, so 100.1 may give "10010" or a value with stray decimals.
                 facture.Montant.HT[0].HT.position.text = Convert.ToString(totalMontantHT * 100);
+                facture.Montant.HT[0].HT.value = Convert.ToInt32(totalMontantHT * 100);
             }
             else
             {
@@ -287,6 +288,7 @@ namespace BRIDATO.FacturX
                     facture.Montant.HT[i].HT = new MIRF.BRIDATOMirf.Montant();
                     facture.Montant.HT[i].HT.position = new MIRF.BRIDATOMirf.positionMot();
                     facture.Montant.HT[i].HT.position.text = Convert.ToString(montantsHT[i] * 100);
+                    facture.Montant.HT[i].HT.value = Convert.ToInt32(montantsHT[i] * 100);
                 }
             }
             if ((montantsTVA == null) || (montantsTVA.Count == 0))
@@ -297,6 +299,7 @@ namespace BRIDATO.FacturX
                 facture.Montant.HT[0].TVA = new MIRF.BRIDATOMirf.Montant();
                 facture.Montant.HT[0].TVA.position = new MIRF.BRIDATOMirf.positionMot();
                 facture.Montant.HT[0].TVA.position.text = Convert.ToString(totalMontantTVA * 100);
+                facture.Montant.HT[0].TVA.value = Convert.ToInt32(totalMontantTVA * 100);
             }
             else
             {
@@ -305,6 +308,7 @@ namespace BRIDATO.FacturX
                     facture.Montant.HT[i].TVA = new MIRF.BRIDATOMirf.Montant();
                     facture.Montant.HT[i].TVA.position = new MIRF.BRIDATOMirf.positionMot();
                     facture.Montant.HT[i].TVA.position.text = Convert.ToString(montantsTVA[i] * 100);
+                    facture.Montant.HT[i].TVA.value = Convert.ToInt32(montantsTVA[i] * 100);
                 }
             }
             if ((tauxTVA == null) || (tauxTVA.Count == 0))

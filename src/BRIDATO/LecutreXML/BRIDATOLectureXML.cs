@@ -222,15 +222,15 @@ namespace BRIDATO.LecutreXML
 
             namespaceTypeFacture = "//cbc:InvoiceTypeCode";
             namespaceDateEmission = "//cbc:IssueDate";
-            namespaceNumFacture = "//cac:OrderReference//cbc:ID";
+            namespaceNumFacture = "/*/cbc:ID";
 
             namespaceVendeurRS = "//cac:AccountingSupplierParty//cac:Party//cac:PartyName//cbc:Name";
             namespaceVendeurID = "//cac:AccountingSupplierParty//cac:Party//cac:PartyIdentification//cbc:ID";
-            namespaceVendeurIDTva = "//cac:AccountingSupplierParty//cac:Party//cac:PartyTaxScheme//cac:TaxScheme//cbc:ID";
+            namespaceVendeurIDTva = "//cac:AccountingSupplierParty//cac:Party//cac:PartyTaxScheme/cbc:CompanyID";
 
             namespaceAcheteurRS = "//cac:AccountingCustomerParty//cac:Party//cac:PartyName//cbc:Name";
             namespaceAcheteurID = "//cac:AccountingCustomerParty//cac:Party//cac:PartyIdentification//cbc:ID";
-            namesapceAcheteurIDTva = "//cac:AccountingCustomerParty//cac:Party//cac:PartyTaxScheme//cac:TaxScheme//cbc:ID";
+            namesapceAcheteurIDTva = "//cac:AccountingCustomerParty//cac:Party//cac:PartyTaxScheme/cbc:CompanyID";
 
             namespaceTotalMontantTTC = "//cac:LegalMonetaryTotal//cbc:TaxInclusiveAmount";
             namespaceTotalMontantHT = "//cac:LegalMonetaryTotal//cbc:TaxExclusiveAmount";
@@ -523,6 +523,18 @@ namespace BRIDATO.LecutreXML
                     {
                         dateEmission = DateTime.MinValue;
                     }
+                    try
+                    {
+                        string echeance = GetTexteXML(namespaceDateEcheance);
+                        if (!echeance.Equals(""))
+                        {
+                            dateEcheance = DateTime.Parse(echeance);
+                        }
+                    }
+                    catch
+                    {
+                        dateEcheance = DateTime.MinValue;
+                    }
                     //Emetteur et recepteur id Tva
                     vendeurID = GetTexteXML(namespaceVendeurID);
                     vendeurIDTva = GetTexteXML(namespaceVendeurIDTva);
@@ -618,7 +630,7 @@ namespace BRIDATO.LecutreXML
                 }
                 else if (vendeurIDTva.Length > 4 && vendeurIDTva.StartsWith("FR"))
                 {
-                    infosFacture.Sirens[0].text = vendeurIDTva.Substring(4, Math.Min(9, vendeurIDTva.Length));
+                    infosFacture.Sirens[0].text = vendeurIDTva.Substring(4, Math.Min(9, vendeurIDTva.Length - 4));
                     infosFacture.Sirets[0].text = vendeurIDTva.Substring(4);           
                 }
 
@@ -647,7 +659,7 @@ namespace BRIDATO.LecutreXML
                 }
                 else if (acheteurIDTva.Length > 4 && acheteurIDTva.StartsWith("FR"))
                 {
-                    infosFacture.Sirens[0].text = acheteurIDTva.Substring(4, Math.Min(9, acheteurIDTva.Length));
+                    infosFacture.Sirens[0].text = acheteurIDTva.Substring(4, Math.Min(9, acheteurIDTva.Length - 4));
                     infosFacture.Sirets[0].text = acheteurIDTva.Substring(4);
                 }
 

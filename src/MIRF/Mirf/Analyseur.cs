@@ -862,7 +862,8 @@ namespace MIRF.Mirf
                 text = pieceTrouve.text,
                 nbocrdebut = pieceTrouve.nbocrdebut,
                 nbocrfin = pieceTrouve.nbocrfin,
-                caracteres = pieceTrouve.caracteres
+                caracteres = pieceTrouve.caracteres,
+                idPage = pieceTrouve.idPage
             };
             Data.Pieces = new List<positionMotPiece>() { pieceTrouvee };
         }
@@ -941,6 +942,7 @@ namespace MIRF.Mirf
                     memo2 = montantFacture.HT.Where(T => T.HT.value == HTTrouve.value && T.taux == taux).FirstOrDefault();
                     if (memo2 != null)
                     {
+                        memo2.HT.bForce = true;
                         montantFacture.ponderation = 9999999;
                         Data.montantsFacture = Data.montantsFacture.OrderByDescending(T => T.ponderation).ToList();
                         break;
@@ -987,6 +989,7 @@ namespace MIRF.Mirf
                     memo2 = montantFacture.HT.Where(T => T.TVA.value == TVATrouve.value && T.taux == taux).FirstOrDefault();
                     if (memo2 != null)
                     {
+                        memo2.TVA.bForce = true;
                         montantFacture.ponderation = 9999999;
                         Data.montantsFacture = Data.montantsFacture.OrderByDescending(T => T.ponderation).ToList();
                         break;

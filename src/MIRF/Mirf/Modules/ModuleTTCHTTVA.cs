@@ -1215,7 +1215,7 @@ namespace MIRF.Mirf.Modules
             // A zero TTC is always kept as is, with no tax.
             if (Data._tauxDetecte.Count < 1 || ttc.value == 0)
             {
-                AddMontantFacture(ttc, ttc, new Montant(), 1);
+                AddMontantFacture(ttc, ttc, new Montant(0), 1);
             }
             else
             {

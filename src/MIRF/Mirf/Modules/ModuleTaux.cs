@@ -28,7 +28,7 @@ namespace MIRF.Mirf.Modules
                 {
                     hasPercent = true;
                 }
-                else if(!Char.IsDigit(Analyseur.caracts[i+1].text) || i + 2 < Analyseur.caracts.Length - 1 || !Utils.IsEspace(Analyseur.caracts[i + 2]))
+                else if(!Char.IsDigit(Analyseur.caracts[i+1].text) || i + 2 > Analyseur.caracts.Length - 1 || !Utils.IsEspace(Analyseur.caracts[i + 2]))
                 {
                     continue;
                 }
