@@ -128,7 +128,7 @@ namespace MIRF.Tests
         [Fact]
         public void La_date_de_facture_n_est_pas_l_echeance_et_peut_etre_changee()
         {
-            var mirf = Analyse(new[] { "contact@dupont-materiaux.fr", "Date : 15/03/2024", "Echéance : 14/04/2024", "Total TTC 120,00" });
+            var mirf = Analyse(new[] { "contact@dupont-materiaux.fr", "Echéance : 14/04/2024", "Date : 15/03/2024", "Total TTC 120,00" });
             Assert.Equal(new DateTime(2024, 3, 15), mirf.getInfoFacture().date.value);
 
             mirf.DefiniDate(new DateTime(2024, 4, 14));
