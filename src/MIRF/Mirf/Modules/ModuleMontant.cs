@@ -117,7 +117,7 @@ namespace MIRF.Mirf.Modules
                         var positionsMots = Analyseur.RechMotCle(mot, false);
 
                         // Learned directions are used only when the supplier has at least one
-                        // known direction. A type whose own direction is Inconnu then falls into
+                        // known direction. A type whose own direction is Unknow then falls into
                         // the Bas branch, not both.
                         if (Analyseur.tiersencours != null && typeRecherche != typeMontantRecherche.Unknow
                             && (Analyseur.tiersencours.intelligence.directionTTC != directionRecherche.Unknow
