@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BRIDATO.FacturX;
 using BRIDATO.LecutreXML;
+using MIRF;
 using Xunit;
 
 namespace MIRF.Tests
@@ -42,6 +44,8 @@ namespace MIRF.Tests
             Assert.Equal(new[] { 10000, 20000 }, facture.MontantHT);
             Assert.Equal(new[] { 2000, 1100 }, facture.TVA);
             Assert.Equal(new[] { 2000, 550 }, facture.Taux);
+            var tiers = lecture.infosFactureXML().tiers;
+            Assert.Equal(("1 rue de la Paix", "75001", "Paris"), (tiers.AdressePostal, tiers.CodePostal, tiers.Ville));
 
             var facturX = new BRIDATOFacturX();
             Assert.True(facturX.AnalyseFacturX(chemin, BRIDATONatureFacturX.Achat));
@@ -100,6 +104,79 @@ namespace MIRF.Tests
             Assert.Equal("456", lecture.infosFactureXML().Sirens[0].text);
             Assert.True(lecture.AnalyserFactureXML(chemin, BRIDATONatureFactureXML.Vente));
             Assert.Equal("123", lecture.infosFactureXML().Sirens[0].text);
+        }
+
+        static (BRIDATOMirf.Facture lecture, BRIDATOMirf.Facture facturX) LitLesDeux(string chemin)
+        {
+            var lecture = new BRIDATOLectureXML();
+            Assert.True(lecture.AnalyserFactureXML(chemin, BRIDATONatureFactureXML.Achat));
+            var facturX = new BRIDATOFacturX();
+            Assert.True(facturX.AnalyseFacturX(chemin, BRIDATONatureFacturX.Achat));
+            return (lecture.infosFactureXML(), facturX.getInfosFacturX());
+        }
+
+        [Fact]
+        public void Les_montants_sans_detail_par_taux_ou_mal_lus_donnent_une_facture()
+        {
+            // Sans ligne de TVA et sans total HT : le taux est 0.
+            string sansDetail = Facture("cii_2rates.xml",
+                ("<ram:ApplicableTradeTax><ram:CalculatedAmount>20.00</ram:CalculatedAmount><ram:TypeCode>VAT</ram:TypeCode><ram:BasisAmount>100.00</ram:BasisAmount><ram:CategoryCode>S</ram:CategoryCode><ram:DueDateTypeCode>72</ram:DueDateTypeCode><ram:RateApplicablePercent>20.00</ram:RateApplicablePercent></ram:ApplicableTradeTax>", ""),
+                ("<ram:ApplicableTradeTax><ram:CalculatedAmount>11.00</ram:CalculatedAmount><ram:TypeCode>VAT</ram:TypeCode><ram:BasisAmount>200.00</ram:BasisAmount><ram:CategoryCode>S</ram:CategoryCode><ram:DueDateTypeCode>72</ram:DueDateTypeCode><ram:RateApplicablePercent>5.50</ram:RateApplicablePercent></ram:ApplicableTradeTax>", ""),
+                ("<ram:TaxBasisTotalAmount>300.00</ram:TaxBasisTotalAmount>", ""));
+            foreach (var facture in new[] { LitLesDeux(sansDetail).lecture, LitLesDeux(sansDetail).facturX })
+                Assert.Equal(0, facture.Montant.HT[0].taux);
+
+            // Un HT illisible : les TVA et les taux restent sur leur ligne.
+            string htIllisible = Facture("cii_2rates.xml", ("<ram:BasisAmount>200.00</ram:BasisAmount>", "<ram:BasisAmount>n/a</ram:BasisAmount>"));
+            foreach (var facture in new[] { LitLesDeux(htIllisible).lecture, LitLesDeux(htIllisible).facturX })
+                Assert.Equal((1100, 550), (facture.Montant.HT[1].TVA.value, facture.Montant.HT[1].taux));
+
+            // En réglages français, le HT en texte est en centimes entiers.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                var (lecture, facturX) = LitLesDeux(Facture("cii_2rates.xml", ("<ram:BasisAmount>100.00</ram:BasisAmount>", "<ram:BasisAmount>100.10</ram:BasisAmount>")));
+                Assert.Equal("10010", lecture.Montant.HT[0].HT.position.text);
+                Assert.Equal("10010", facturX.Montant.HT[0].HT.position.text);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void Le_numero_de_TVA_est_l_enregistrement_VA_meme_apres_un_autre()
+        {
+            string chemin = Facture("cii_2rates.xml",
+                ("<ram:SpecifiedTaxRegistration><ram:ID schemeID=\"VA\">FR32123456789</ram:ID></ram:SpecifiedTaxRegistration>",
+                 "<ram:SpecifiedTaxRegistration><ram:ID schemeID=\"FC\">1234567890123</ram:ID></ram:SpecifiedTaxRegistration><ram:SpecifiedTaxRegistration><ram:ID schemeID=\"VA\">FR32123456789</ram:ID></ram:SpecifiedTaxRegistration>"));
+            var (lecture, facturX) = LitLesDeux(chemin);
+
+            Assert.Equal("FR32123456789", lecture.TVAIntracomms[0].text);
+            Assert.Equal("FR32123456789", facturX.TVAIntracomms[0].text);
+        }
+
+        [Fact]
+        public void Une_date_illisible_ne_garde_pas_celle_du_fichier_precedent_ni_ne_perd_les_lignes()
+        {
+            string chemin = Facture("cii_2rates.xml",
+                ("<udt:DateTimeString format=\"102\">20240315</udt:DateTimeString>", "<udt:DateTimeString format=\"610\">202403</udt:DateTimeString>"),
+                ("<udt:DateTimeString format=\"102\">20240301</udt:DateTimeString>", "<udt:DateTimeString format=\"102\">2024-03-01</udt:DateTimeString>"));
+            var lecture = new BRIDATOLectureXML();
+            var facturX = new BRIDATOFacturX();
+            Assert.True(lecture.AnalyserFactureXML(Facture("cii_2rates.xml"), BRIDATONatureFactureXML.Achat));
+            Assert.True(facturX.AnalyseFacturX(Facture("cii_2rates.xml"), BRIDATONatureFacturX.Achat));
+
+            Assert.True(lecture.AnalyserFactureXML(chemin, BRIDATONatureFactureXML.Achat));
+            Assert.True(facturX.AnalyseFacturX(chemin, BRIDATONatureFacturX.Achat));
+
+            Assert.Equal(DateTime.MinValue, lecture.infosFactureXML().date.value);
+            Assert.Equal(DateTime.MinValue, facturX.getInfosFacturX().date.value);
+            var articles = lecture.infosFactureXML().ListArticle;
+            Assert.Equal(2, articles.Count);
+            Assert.Equal((null, "20240331"), (articles[0].DateDebut, articles[0].DateFin));
         }
 
         [Fact]

@@ -125,6 +125,7 @@ namespace BRIDATO.FacturX
                         break;
                 }
                 // on récupere la date d'émission de la facture
+                dateEmission = DateTime.MinValue;
                 if (GetIntXml("//rsm:ExchangedDocument//ram:IssueDateTime//udt:DateTimeString//@format") == FORMAT_DATE_VALIDE)
                 {
                     try
@@ -154,10 +155,10 @@ namespace BRIDATO.FacturX
                 {
                     vendeurID = "";
                 }
-                // The VAT identifier is kept only when its scheme is "VA".
-                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID//@schemeID").Equals(FORMAT_SHEMA_ID_TVA))
+                // The VAT identifier is the registration whose scheme is "VA", whatever its rank.
+                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID").Equals(FORMAT_SHEMA_ID_TVA))
                 {
-                    vendeurIDTva = GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID");
+                    vendeurIDTva = GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']");
                 }
                 else
                 {
@@ -173,9 +174,9 @@ namespace BRIDATO.FacturX
                 {
                     acheteurID = "";
                 }
-                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID//@schemeID").Equals(FORMAT_SHEMA_ID_TVA))
+                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID").Equals(FORMAT_SHEMA_ID_TVA))
                 {
-                    acheteurIDTva = GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID");
+                    acheteurIDTva = GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']");
                 }
                 else
                 {
@@ -273,9 +274,9 @@ namespace BRIDATO.FacturX
                 facture.Montant.HT[0] = new MIRF.BRIDATOMirf.MontantHT();
                 facture.Montant.HT[0].HT = new MIRF.BRIDATOMirf.Montant();
                 facture.Montant.HT[0].HT.position = new MIRF.BRIDATOMirf.positionMot();
-                // The single-rate fallback stores the net total as text in cents, without integer
-                // rounding, so 100.1 may give "10010" or a value with stray decimals.
-                facture.Montant.HT[0].HT.position.text = Convert.ToString(totalMontantHT * 100);
+                // The single-rate fallback stores the net total as text in whole cents: 100.1 gives
+                // "10010".
+                facture.Montant.HT[0].HT.position.text = Convert.ToString(Convert.ToInt32(totalMontantHT * 100));
                 facture.Montant.HT[0].HT.value = Convert.ToInt32(totalMontantHT * 100);
             }
             else
@@ -287,36 +288,35 @@ namespace BRIDATO.FacturX
                     facture.Montant.HT[i] = new MIRF.BRIDATOMirf.MontantHT();
                     facture.Montant.HT[i].HT = new MIRF.BRIDATOMirf.Montant();
                     facture.Montant.HT[i].HT.position = new MIRF.BRIDATOMirf.positionMot();
-                    facture.Montant.HT[i].HT.position.text = Convert.ToString(montantsHT[i] * 100);
+                    facture.Montant.HT[i].HT.position.text = Convert.ToString(Convert.ToInt32(montantsHT[i] * 100));
                     facture.Montant.HT[i].HT.value = Convert.ToInt32(montantsHT[i] * 100);
                 }
             }
             if ((montantsTVA == null) || (montantsTVA.Count == 0))
             {
-                // When there are no per-rate net amounts but there are per-rate VAT amounts, slots
-                // other than 0 may not exist yet, so the VAT loop below relies on the net loop
-                // having filled the same slots.
+                // When there are no per-rate net amounts but there are per-rate VAT amounts, the
+                // VAT loop below creates the slots that the net loop did not fill.
                 facture.Montant.HT[0].TVA = new MIRF.BRIDATOMirf.Montant();
                 facture.Montant.HT[0].TVA.position = new MIRF.BRIDATOMirf.positionMot();
-                facture.Montant.HT[0].TVA.position.text = Convert.ToString(totalMontantTVA * 100);
+                facture.Montant.HT[0].TVA.position.text = Convert.ToString(Convert.ToInt32(totalMontantTVA * 100));
                 facture.Montant.HT[0].TVA.value = Convert.ToInt32(totalMontantTVA * 100);
             }
             else
             {
                 for (int i = 0; i < montantsTVA.Count && i < 4; i++)
                 {
+                    facture.Montant.HT[i] = facture.Montant.HT[i] ?? new MIRF.BRIDATOMirf.MontantHT();
                     facture.Montant.HT[i].TVA = new MIRF.BRIDATOMirf.Montant();
                     facture.Montant.HT[i].TVA.position = new MIRF.BRIDATOMirf.positionMot();
-                    facture.Montant.HT[i].TVA.position.text = Convert.ToString(montantsTVA[i] * 100);
+                    facture.Montant.HT[i].TVA.position.text = Convert.ToString(Convert.ToInt32(montantsTVA[i] * 100));
                     facture.Montant.HT[i].TVA.value = Convert.ToInt32(montantsTVA[i] * 100);
                 }
             }
             if ((tauxTVA == null) || (tauxTVA.Count == 0))
             {
                 // The rate is derived as VAT over net in hundredths of a percent: 20.00 over
-                // 100.00 gives 2000, i.e. 20.00 %. A zero net total divides to infinity or NaN and
-                // Convert.ToInt32 then throws.
-                facture.Montant.HT[0].taux = Convert.ToInt32((totalMontantTVA / totalMontantHT) * 10000);
+                // 100.00 gives 2000, i.e. 20.00 %. A zero net total gives a rate of 0.
+                facture.Montant.HT[0].taux = totalMontantHT == 0 ? 0 : Convert.ToInt32((totalMontantTVA / totalMontantHT) * 10000);
             }
             else
             {
@@ -324,6 +324,7 @@ namespace BRIDATO.FacturX
                 {
                     // A percent rate is scaled to hundredths: 5.5 becomes 550 and 20 becomes 2000,
                     // the same unit as the derived fallback.
+                    facture.Montant.HT[i] = facture.Montant.HT[i] ?? new MIRF.BRIDATOMirf.MontantHT();
                     facture.Montant.HT[i].taux = Convert.ToInt32(tauxTVA[i] * 100);
                 }
             }

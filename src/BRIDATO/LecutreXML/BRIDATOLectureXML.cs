@@ -117,11 +117,11 @@ namespace BRIDATO.LecutreXML
 
             namespaceVendeurRS = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:Name";
             namespaceVendeurID = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedLegalOrganization//ram:ID";
-            namespaceVendeurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID";
+            namespaceVendeurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']";
 
             namespaceAcheteurRS = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:Name";
             namespaceAcheteurID = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedLegalOrganization//ram:ID";
-            namesapceAcheteurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID";
+            namesapceAcheteurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']";
 
             namespaceTotalMontantTTC = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeSettlement//ram:SpecifiedTradeSettlementHeaderMonetarySummation//ram:GrandTotalAmount";
             namespaceTotalMontantHT = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeSettlement//ram:SpecifiedTradeSettlementHeaderMonetarySummation//ram:TaxBasisTotalAmount";
@@ -158,18 +158,18 @@ namespace BRIDATO.LecutreXML
             nameSpaceLigneCategTVA = "ram:SpecifiedLineTradeSettlement//ram:ApplicableTradeTax//ram:CategoryCode";
 
             nameSpaceAcheteurAdressePostal = "//rsm:CrossIndustryInvoice//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//"
-                                           + "ram:BuyerTradeParty//ram:SpecifiedLegalOrganization//ram:PostalTradeAddress";
+                                           + "ram:BuyerTradeParty//ram:PostalTradeAddress//ram:LineOne";
             nameSpaceAcheteurCodePostal = "//rsm:CrossIndustryInvoice//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//"
-                                        + "ram:BuyerTradeParty//ram:SpecifiedLegalOrganization//ram:PostalTradeAddress//ram:PostcodeCode";
+                                        + "ram:BuyerTradeParty//ram:PostalTradeAddress//ram:PostcodeCode";
             nameSpaceAcheteurVille = "//rsm:CrossIndustryInvoice//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//"
-                                        + "ram:BuyerTradeParty//ram:SpecifiedLegalOrganization//ram:PostalTradeAddress//ram:CityName";
+                                        + "ram:BuyerTradeParty//ram:PostalTradeAddress//ram:CityName";
 
             nameSpaceVendeurAdressePostal = "//rsm:CrossIndustryInvoice//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//"
-                                          + "ram:SellerTradeParty//ram:SpecifiedLegalOrganization//ram:PostalTradeAddress";
+                                          + "ram:SellerTradeParty//ram:PostalTradeAddress//ram:LineOne";
             nameSpaceVendeurCodePostal = "//rsm:CrossIndustryInvoice//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//"
-                                       + "ram:SellerTradeParty//ram:SpecifiedLegalOrganization//ram:PostalTradeAddress//ram:PostcodeCode";
+                                       + "ram:SellerTradeParty//ram:PostalTradeAddress//ram:PostcodeCode";
             nameSpaceVendeurVille = "//rsm:CrossIndustryInvoice//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//"
-                                       + "ram:SellerTradeParty//ram:SpecifiedLegalOrganization//ram:PostalTradeAddress//ram:CityName";
+                                       + "ram:SellerTradeParty//ram:PostalTradeAddress//ram:CityName";
 
             nameSpaceDeviseSource = "//rsm:CrossIndustryInvoice//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeSettlement//ram:TaxApplicableTradeCurrencyExchange//ram:SourceCurrencyCode";
             // This path uses single slashes, so it only matches that exact chain of children under
@@ -185,9 +185,9 @@ namespace BRIDATO.LecutreXML
             //Recupération des shema
 
             schemeVendeurID = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedLegalOrganization//ram:ID//@schemeID";
-            schemeVendeurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID//@schemeID";
+            schemeVendeurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID";
             schemeAcheteurID = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedLegalOrganization//ram:ID//@schemeID";
-            schemeAcheteurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID//@schemeID";
+            schemeAcheteurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID";
 
             nameSpaceDetailArticles = "//rsm:SupplyChainTradeTransaction//ram:IncludedSupplyChainTradeLineItem";
 
@@ -289,6 +289,8 @@ namespace BRIDATO.LecutreXML
                 // These fields are reset at the start of each call. The other fields are only
                 // overwritten when their branch runs.
                 autoFacturation = false;
+                dateEmission = DateTime.MinValue;
+                dateEcheance = DateTime.MinValue;
                 numeroBonCommande = string.Empty;
                 codeRegimeTVA = string.Empty;
                 codeMethodePaiement = string.Empty;
@@ -410,8 +412,8 @@ namespace BRIDATO.LecutreXML
                 if (typeXMLEnCours == BRIDATOTypeXml.CII)
                 {
                     // The date is parsed only when its format attribute is exactly 102, and that
-                    // format is paired with yyyyMMdd parsing. Otherwise dateEmission is not
-                    // assigned during this call and keeps whatever it held before.
+                    // format is paired with yyyyMMdd parsing. Otherwise dateEmission stays at
+                    // DateTime.MinValue.
                     if (GetIntXml(namespaceDateEmission + "//@format") == FORMAT_DATE_VALIDE)
                     {
                         try
@@ -685,7 +687,7 @@ namespace BRIDATO.LecutreXML
                 infosFacture.Montant.HT[0] = new MIRF.BRIDATOMirf.MontantHT();
                 infosFacture.Montant.HT[0].HT = new MIRF.BRIDATOMirf.Montant();
                 infosFacture.Montant.HT[0].HT.position = new positionMot();
-                infosFacture.Montant.HT[0].HT.position.text = Convert.ToString(totalMontantHT * 100);
+                infosFacture.Montant.HT[0].HT.position.text = Convert.ToString((int)(totalMontantHT * 100));
                 infosFacture.Montant.HT[0].HT.value = (int)(totalMontantHT * 100);
             }
             else
@@ -695,7 +697,7 @@ namespace BRIDATO.LecutreXML
                     infosFacture.Montant.HT[i] = new MIRF.BRIDATOMirf.MontantHT();
                     infosFacture.Montant.HT[i].HT = new MIRF.BRIDATOMirf.Montant();
                     infosFacture.Montant.HT[i].HT.position = new positionMot();
-                    infosFacture.Montant.HT[i].HT.position.text = Convert.ToString(montantsHT[i] * 100);
+                    infosFacture.Montant.HT[i].HT.position.text = Convert.ToString((int)(montantsHT[i] * 100));
                     infosFacture.Montant.HT[i].HT.value = (int)(montantsHT[i] * 100);
                 }
             }
@@ -706,18 +708,19 @@ namespace BRIDATO.LecutreXML
                 // no per-rate tax amounts were read.
                 infosFacture.Montant.HT[0].TVA = new MIRF.BRIDATOMirf.Montant();
                 infosFacture.Montant.HT[0].TVA.position = new positionMot();
-                infosFacture.Montant.HT[0].TVA.position.text = Convert.ToString(totalMontantTVA * 100);
+                infosFacture.Montant.HT[0].TVA.position.text = Convert.ToString((int)(totalMontantTVA * 100));
                 infosFacture.Montant.HT[0].TVA.value = (int)(totalMontantTVA * 100);
             }
             else
             {
                 for (int i = 0; i < montantsTVA.Count && i < 4; i++)
                 {
-                    // This writes into HT[i] objects created by the HT block above. That block
-                    // must therefore run first and cover the same indexes.
+                    // This writes into the HT[i] objects created by the HT block above, and
+                    // creates those that it did not.
+                    infosFacture.Montant.HT[i] = infosFacture.Montant.HT[i] ?? new MIRF.BRIDATOMirf.MontantHT();
                     infosFacture.Montant.HT[i].TVA = new MIRF.BRIDATOMirf.Montant();
                     infosFacture.Montant.HT[i].TVA.position = new positionMot();
-                    infosFacture.Montant.HT[i].TVA.position.text = Convert.ToString(montantsTVA[i] * 100);
+                    infosFacture.Montant.HT[i].TVA.position.text = Convert.ToString((int)(montantsTVA[i] * 100));
                     infosFacture.Montant.HT[i].TVA.value = (int)(montantsTVA[i] * 100);
                 }
             }
@@ -726,14 +729,15 @@ namespace BRIDATO.LecutreXML
             {
                 // The fallback rate is kept in hundredths of a percent, the same unit as the
                 // per-rate branch. With a tax of 20 on a base of 100, this gives 0.2 × 10000 =
-                // 2000, the same as 20.00 × 100 below.
-                infosFacture.Montant.HT[0].taux = Convert.ToInt32((totalMontantTVA / totalMontantHT) * 10000);
+                // 2000, the same as 20.00 × 100 below. A zero total excluding tax gives a rate of 0.
+                infosFacture.Montant.HT[0].taux = totalMontantHT == 0 ? 0 : Convert.ToInt32((totalMontantTVA / totalMontantHT) * 10000);
             }
             else
             {
                 for (int i = 0; i < tauxTVA.Count && i < 4; i++)
                 {
                     // A percentage of 20.00 is stored as 2000.
+                    infosFacture.Montant.HT[i] = infosFacture.Montant.HT[i] ?? new MIRF.BRIDATOMirf.MontantHT();
                     infosFacture.Montant.HT[i].taux = Convert.ToInt32(tauxTVA[i] * 100);
                 }
             }
@@ -1021,9 +1025,15 @@ namespace BRIDATO.LecutreXML
                             if (!dateDebut.Equals(""))
                             {
                                 // CII line dates are parsed and formatted again as yyyyMMdd. A
-                                // malformed date throws, and the whole line list is lost.
-                                article.DateDebut = BRIDATODate.DateTimeVersDateChaine(BRIDATODate.DateChaineVersDateTime(dateDebut,
+                                // malformed date is left empty and the line is kept.
+                                try
+                                {
+                                    article.DateDebut = BRIDATODate.DateTimeVersDateChaine(BRIDATODate.DateChaineVersDateTime(dateDebut,
                                                         BRIDATODate.Format.FORMATAAAAMMJJ), BRIDATODate.Format.FORMATAAAAMMJJ);
+                                }
+                                catch
+                                {
+                                }
                             }
                         }
 
@@ -1032,8 +1042,14 @@ namespace BRIDATO.LecutreXML
                             string dateFin = GetTexteXML(nameSpaceLigneDateFin, item);
                             if (!dateFin.Equals(""))
                             {
-                                article.DateFin = BRIDATODate.DateTimeVersDateChaine(BRIDATODate.DateChaineVersDateTime(dateFin,
+                                try
+                                {
+                                    article.DateFin = BRIDATODate.DateTimeVersDateChaine(BRIDATODate.DateChaineVersDateTime(dateFin,
                                                         BRIDATODate.Format.FORMATAAAAMMJJ), BRIDATODate.Format.FORMATAAAAMMJJ);
+                                }
+                                catch
+                                {
+                                }
                             }
                         }
                     }
