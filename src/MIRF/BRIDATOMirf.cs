@@ -519,8 +519,7 @@ namespace MIRF
             mot.nbocrdebut = index;
 
             index = motPartiel.nbocrdebut;
-            // The stop at Length - 2 means the scan never reaches the last character of the page.
-            while (index < _analyseur.caracts.Length - 2 && _analyseur.caracts[index + 1].text != ' ' && _analyseur.caracts[index + 1].text != '?')
+            while (index < _analyseur.caracts.Length - 1 && _analyseur.caracts[index + 1].text != ' ' && _analyseur.caracts[index + 1].text != '?')
             {
                 mot.caracteres.Add(_analyseur.caracts[index + 1]);
                 texte.Append(_analyseur.caracts[index + 1].text);
@@ -1611,7 +1610,7 @@ namespace MIRF
             /// </summary>
             public override bool Equals(object obj)
             {
-                return this.GetHashCode() == obj.GetHashCode();
+                return obj is MontantHT autre && HT.value == autre.HT.value && TVA.value == autre.TVA.value && taux == autre.taux;
             }
             public override int GetHashCode()
             {
@@ -1674,10 +1673,10 @@ namespace MIRF
                 else if (count < o_count)
                     return 1;
 
-                // Only "this is longer" is tested here. When other.HT is the longer array, the
-                // code moves straight on to the weighting and TTC rules.
                 if (HT.Length > other.HT.Length)
                     return -1;
+                else if (HT.Length < other.HT.Length)
+                    return 1;
                 else if (this.ponderation == other.ponderation)
                     return other.TTC.value - this.TTC.value;
                 else

@@ -8,7 +8,7 @@ namespace MIRF
     {
         public string Emails { get; set; }
 
-        public Int32 Telephone { get; set; }
+        public string Telephone { get; set; }
 
         public string Siren { get; set; }
 
@@ -36,13 +36,8 @@ namespace MIRF
 
         public BRIDATOMirfFacture(BRIDATOMirf.Facture factureMirf)
         {
-            int temp;
-            // Only the first number is parsed. If it is empty or does not fit an Int32, Telephone
-            // stays 0.
-            if (factureMirf.Telephones != null && factureMirf.Telephones.Count() > 0 && Int32.TryParse(factureMirf.Telephones[0].text, out temp))
-            {
-                Telephone = temp;
-            }
+            // Only the first number is kept, as text, so its leading zero stays.
+            Telephone = factureMirf.Telephones?.FirstOrDefault()?.text ?? string.Empty;
             Siren = factureMirf.Sirens?.FirstOrDefault()?.text ?? string.Empty;
             Emails = factureMirf.Emails?.FirstOrDefault()?.text ?? string.Empty;
             TVAIntracommunautaire = factureMirf.TVAIntracomms?.FirstOrDefault()?.text ?? string.Empty;
@@ -55,11 +50,10 @@ namespace MIRF
             MontantTTC = factureMirf.Montant?.TTC?.value ?? 0;
             Bavoir = factureMirf.bavoir;
             var lignesHT = factureMirf.Montant?.HT ?? Enumerable.Empty<BRIDATOMirf.MontantHT>();
-            // Each list filters nulls on its own, so MontantHT, TVA and Taux can differ in length
-            // and an index need not pair the same line. With a null HT on line 2 of 3, MontantHT
-            // has 2 entries while Taux has 3.
-            MontantHT = lignesHT.Where(ht => ht != null && ht.HT != null).Select(ht => ht.HT.value).ToList();
-            TVA = lignesHT.Where(ht => ht != null && ht.TVA != null).Select(ht => ht.TVA.value).ToList();
+            // The three lists keep one entry per line, so an index pairs the same line; a missing
+            // HT or TVA on a line gives 0.
+            MontantHT = lignesHT.Where(ht => ht != null).Select(ht => ht.HT?.value ?? 0).ToList();
+            TVA = lignesHT.Where(ht => ht != null).Select(ht => ht.TVA?.value ?? 0).ToList();
             Taux = lignesHT.Where(ht => ht != null).Select(ht => ht.taux).ToList();
         }
     }

@@ -79,6 +79,7 @@ namespace MIRF.Tests
             Assert.Equal(new[] { 2000 }, facture.Taux);
             Assert.Equal("contact@dupont-materiaux.fr", facture.Emails);
             Assert.Equal(new[] { "0143556677" }, mirf.getInfoFacture().Telephones.Select(t => t.text));
+            Assert.Equal("0143556677", facture.Telephone);
 
             Assert.ThrowsAny<Exception>(() => mirf.AnalyseMir(chemin + ".absent"));
         }
@@ -205,6 +206,44 @@ namespace MIRF.Tests
             Assert.Equal(120000, montant.TTC.value);
             Assert.Equal(20000, montant.HT[0].TVA.value);
             Assert.True(montant.HT[0].TVA.bForce);
+        }
+
+        [Fact]
+        public void Un_HT_nul_defini_a_la_main_ne_fait_pas_echouer_l_analyse()
+        {
+            var mirf = Analyse(totauxSeuls);
+            mirf.DefiniHT(2000, 0);
+
+            Assert.NotNull(mirf.getInfoFacture().Montant);
+        }
+
+        /// <summary>
+        /// Analyse une page où le tiers DUPONT a appris une zone du numéro (en pixels).
+        /// </summary>
+        static BRIDATOMirf.positionMot PieceDeLaZone(int left, int top, int right, int bottom, params string[] lignes)
+        {
+            var mirf = new BRIDATOMirf();
+            mirf.ChargerConfigurationDefaut();
+            var tiers = new BRIDATOMirf.Tiers { compte = "FDUPONT", siren = "732829320" };
+            tiers.ajouteRecoPiece(left * 100.0 / 2480, top * 100.0 / 3508, right * 100.0 / 2480, bottom * 100.0 / 3508);
+            mirf.AjouteTiers(tiers);
+            mirf.AnalyseMir(PageOcr.Document(lignes));
+            return mirf.getInfoFacture().Piece;
+        }
+
+        [Fact]
+        public void La_zone_apprise_du_numero_est_completee_autour_de_son_texte()
+        {
+            // La zone ne couvre que "2024-0153" : le numéro est complété à gauche et commence au F (nbocr 22).
+            var piece = PieceDeLaZone(215, 135, 400, 175, "SIREN 732 829 320", "Ref F-2024-0153", "Total TTC 120,00");
+            Assert.Equal("F-2024-0153", piece.text);
+            Assert.Equal((22, 180), (piece.nbocrdebut, piece.left));
+
+            // La zone ne couvre que l'étiquette "N°" : le numéro qui la suit est pris.
+            Assert.Equal("F-2024-0153", PieceDeLaZone(175, 135, 220, 175, "SIREN 732 829 320", "Ref N° F-2024-0153", "Total TTC 120,00").text);
+
+            // La zone commence au premier caractère de la page : le numéro vient du mot clé.
+            Assert.Equal("45678912", PieceDeLaZone(95, 95, 330, 135, "F-2024-0153", "SIREN 732 829 320", "FACTURE 45678912", "Total TTC 120,00").text);
         }
 
         [Fact]

@@ -129,7 +129,10 @@ namespace MIRF.Tests
             // Un HT illisible : les TVA et les taux restent sur leur ligne.
             string htIllisible = Facture("cii_2rates.xml", ("<ram:BasisAmount>200.00</ram:BasisAmount>", "<ram:BasisAmount>n/a</ram:BasisAmount>"));
             foreach (var facture in new[] { LitLesDeux(htIllisible).lecture, LitLesDeux(htIllisible).facturX })
+            {
                 Assert.Equal((1100, 550), (facture.Montant.HT[1].TVA.value, facture.Montant.HT[1].taux));
+                Assert.Equal(new[] { 30000, 0 }, new BRIDATOMirfFacture(facture).MontantHT);
+            }
 
             // En réglages français, le HT en texte est en centimes entiers.
             var culture = CultureInfo.CurrentCulture;

@@ -49,15 +49,15 @@ namespace MIRF.Mirf
 
 
         /// <summary>
-        /// Only candidates whose keywords share the same nbocrdebut are ranked. A missing keyword
-        /// or a different nbocrdebut counts as equal.
+        /// Candidates are grouped by keyword, in the order of the keywords' nbocrdebut, with those
+        /// without a keyword last; within one keyword the smaller gap sorts first.
         /// </summary>
         public int Compare(positionMotPiece x, positionMotPiece y)
         {
             if (x.motClef == null || y.motClef == null)
-                return 0;
+                return (x.motClef == null).CompareTo(y.motClef == null);
             if (x.motClef.nbocrdebut != y.motClef.nbocrdebut)
-                return 0;
+                return x.motClef.nbocrdebut.CompareTo(y.motClef.nbocrdebut);
 
             double xx = TrouvePlusProche(x);
             double yy = TrouvePlusProche(y);

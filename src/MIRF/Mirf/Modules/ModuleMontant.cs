@@ -244,12 +244,10 @@ namespace MIRF.Mirf.Modules
 
             // Dimension droite
             offsetDebut = motPartiel.nbocrdebut;
-            // The bound stops one character before the last, so the final character of the page is
-            // never appended.
-            while (offsetDebut < Analyseur.caracts.Length - 2 && (char.IsDigit(Analyseur.caracts[offsetDebut + 1].text) ||
+            while (offsetDebut < Analyseur.caracts.Length - 1 && (char.IsDigit(Analyseur.caracts[offsetDebut + 1].text) ||
                                                                   Analyseur.caracts[offsetDebut + 1].text == ',' ||
                                                                   Analyseur.caracts[offsetDebut + 1].text == '.' ||
-                                                                  (offsetDebut < Analyseur.caracts.Length - 3 && Analyseur.caracts[offsetDebut + 1].text == ' ' && char.IsDigit(Analyseur.caracts[offsetDebut + 2].text))))
+                                                                  (offsetDebut < Analyseur.caracts.Length - 2 && Analyseur.caracts[offsetDebut + 1].text == ' ' && char.IsDigit(Analyseur.caracts[offsetDebut + 2].text))))
             {
                 fullMot.caracteres.Add(Analyseur.caracts[offsetDebut + 1]);
                 sb.Append(Analyseur.caracts[offsetDebut + 1].text);

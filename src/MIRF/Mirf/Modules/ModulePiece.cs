@@ -180,12 +180,12 @@ namespace MIRF.Mirf.Modules
 
                         // When the same text was already found through a keyword, that entry is
                         // marked as learned instead of adding a duplicate.
-                        if (Data.Pieces.Where(T => T.text == newpiece.text)
+                        if (newpiece != null && Data.Pieces.Where(T => T.text == newpiece.text)
                                    .FirstOrDefault() is BRIDATOMirf.positionMotPiece pieceDansTiers)
                         {
                             pieceDansTiers.motcle = "APPRENTISSAGEMIRF";
                         }
-                        else
+                        else if (newpiece != null)
                         {
                             newpiece.motcle = "APPRENTISSAGEMIRF";
                             Data.Pieces.Add(newpiece);
@@ -257,6 +257,7 @@ namespace MIRF.Mirf.Modules
             if (piece == null) return;
 
             var newpiece = GetPieceComplete(piece);
+            if (newpiece == null) return;
 
             // A candidate found again from another keyword position counts as one more occurrence.
             // Finding it again at the same start position changes nothing, apart from keeping the
@@ -453,7 +454,7 @@ namespace MIRF.Mirf.Modules
                 int j = 0;
                 if (motPartiel.caracteres.Count > 2 && (motPartiel.caracteres[2].text == ' ' || motPartiel.caracteres[2].text == '?' || motPartiel.caracteres[2].text == '\t'))
                     j = 1;
-                motPartiel.nbocrdebut = motPartiel.caracteres[2].nbocr + j;
+                motPartiel.nbocrdebut = (motPartiel.caracteres.Count > 2 ? motPartiel.caracteres[2].nbocr : motPartiel.caracteres[1].nbocr + 1) + j;
                 // Stops when skipping the label would go past the end of the page text.
                 if (motPartiel.nbocrdebut >= Analyseur.caracts.Length) return null;
                 motPartiel.left = Analyseur.caracts[motPartiel.nbocrdebut].left;
@@ -501,7 +502,7 @@ namespace MIRF.Mirf.Modules
 
             // First copies everything up to the end position of the partial candidate, noting
             // whether it already contained a space.
-            while (i < Analyseur.caracts.Length - 2 && Analyseur.caracts[i + 1].nbocr != motPartiel.nbocrfin && Analyseur.caracts[i + 1].text != '?')
+            while (i < Analyseur.caracts.Length - 1 && Analyseur.caracts[i + 1].nbocr != motPartiel.nbocrfin && Analyseur.caracts[i + 1].text != '?')
             {
                 if (Analyseur.caracts[i + 1].text == ' ')
                 {
@@ -515,12 +516,12 @@ namespace MIRF.Mirf.Modules
             // Then keeps extending to the right until '?' or tab. A space is crossed only when it
             // is followed by a digit or by a character already in the candidate, and it is kept in
             // the text only if the candidate had a space already.
-            while (i < Analyseur.caracts.Length - 2 && Analyseur.caracts[i + 1].text != '?' && Analyseur.caracts[i + 1].text != '\t')
+            while (i < Analyseur.caracts.Length - 1 && Analyseur.caracts[i + 1].text != '?' && Analyseur.caracts[i + 1].text != '\t')
             {
                 if (Analyseur.caracts[i + 1].text == ' ')
                 {
                     // Cas ou il y a des espaces entre la constante "acf" et le numéro
-                    if (i < Analyseur.caracts.Length - 3 && (char.IsDigit(Analyseur.caracts[i + 2].text) || retour.caracteres.Any(T => T.text == Analyseur.caracts[i + 2].text)))
+                    if (i < Analyseur.caracts.Length - 2 && (char.IsDigit(Analyseur.caracts[i + 2].text) || retour.caracteres.Any(T => T.text == Analyseur.caracts[i + 2].text)))
                     {
                         if (bespace)
                         {
@@ -549,10 +550,11 @@ namespace MIRF.Mirf.Modules
 
 
             // The end position is an index in Analyseur.caracts, not the nbocr of the last
-            // character.
+            // character; the start and the left edge are those of the first character kept.
             retour.nbocrfin = i;
+            retour.nbocrdebut = retour.caracteres[0].nbocr;
             retour.text = ss.ToString();
-            retour.left = motPartiel.left;
+            retour.left = retour.caracteres[0].left;
             retour.top = motPartiel.top;
             retour.bottom = motPartiel.bottom;
             retour.right = Analyseur.caracts[i].right;

@@ -398,8 +398,8 @@ namespace MIRF.Mirf.Modules
 
                         // This re-checks the chosen tax against the rate with a tolerance of 10
                         // (inclusive here). The integer cut above can put the nearest candidate
-                        // just outside it on small HT amounts.
-                        if (Math.Abs(taux.taux - Math.Abs((decimal)montantTVA.value / ((decimal)iHt.value / 10000))) <= 10)
+                        // just outside it on small HT amounts. A zero HT only pairs with a zero tax.
+                        if (iHt.value == 0 ? montantTVA.value == 0 : Math.Abs(taux.taux - Math.Abs((decimal)montantTVA.value / ((decimal)iHt.value / 10000))) <= 10)
                         {
 
 
@@ -592,12 +592,12 @@ namespace MIRF.Mirf.Modules
             textereconnu = Analyseur.GetTexte(TVA0);
             if (textereconnu != null)
             {
-                rtva1 = RecoMontantFirst(textereconnu.caracteres);
+                rtva1 = RecoMontantFirst(textereconnu.caracteres, IsTauxZeroAutorise());
             }
             textereconnu = Analyseur.GetTexte(TVA1);
             if (textereconnu != null)
             {
-                rtva2 = RecoMontantFirst(textereconnu.caracteres);
+                rtva2 = RecoMontantFirst(textereconnu.caracteres, IsTauxZeroAutorise());
             }
             // Each tax is tried against each HT, so zones that were learned in a different order
             // still pair up.
@@ -1229,7 +1229,7 @@ namespace MIRF.Mirf.Modules
                 {
                     taux = GetTauxValide(Convert.ToDouble(Data._tauxDetecte[0].text));
                 }
-                if (taux == 0 && GetTaux().Length == 1)
+                if (taux == 0 && GetTaux()?.Length == 1)
                 {
                     taux = GetTauxValide(Convert.ToDouble(GetTaux()[0].taux));
                 }

@@ -76,9 +76,10 @@ namespace MIRF.Mirf.Modules
                     if (motsTrouves.Length > 0)
                     {
                         confianceTiersEnCours += (int)NiveauConfianceTiers.NoSiren + GetConfiancePosHauteur(motsTrouves) + GetConfianceCount(motsTrouves);
-                        // Adds more for a SIREN found earlier in the confidence-sorted list;
-                        // FindIndex is -1 when the SIREN came only from RechMotCle.
-                        confianceTiersEnCours += Data.sirens.Count - 1 - Data.sirens.FindIndex(x => x.text == tier.siren);
+                        // Adds more for a SIREN found earlier in the confidence-sorted list, and
+                        // nothing when the SIREN came only from RechMotCle.
+                        int rangSiren = Data.sirens.FindIndex(x => x.text == tier.siren);
+                        confianceTiersEnCours += rangSiren < 0 ? 0 : Data.sirens.Count - 1 - rangSiren;
                         if (!string.IsNullOrEmpty(tier.tvaIntracomm) && Data.tvaIntracomms.Count > 0 &&
                             Data.tvaIntracomms.Any(x => x.text.Equals(tier.tvaIntracomm)))
                         {
