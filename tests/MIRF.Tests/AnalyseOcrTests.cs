@@ -294,17 +294,58 @@ namespace MIRF.Tests
         {
             var document = new OCRDocument();
             int numero = 1;
-            foreach (string siren in new[] { "732829320", "552100554" })
+            // Une page sans SIREN dont le repère "Page 2/2" est celui de la page 1 la rejoint ; un long
+            // nombre suivi de "/2" n'est pas un repère.
+            foreach (var (siren, lignes) in new[] { ("732829320", new[] { "FACTURE", "Page 1/2" }), (null, new[] { "SUITE", "Page 2/2" }),
+                                                   (null, new[] { "Commande 12345678901/2 ", "Total" }), ("552100554", new[] { "FACTURE", "Total TTC 10,00" }) })
             {
-                var page = PageOcr.Page("FACTURE", "Total TTC 10,00");
+                var page = PageOcr.Page(lignes);
                 page.numeroPage = numero++;
-                page.informationsFacture = new Classfication { siren = siren, confidenceSiren = 95, page = 1 };
+                if (siren != null)
+                    page.informationsFacture = new Classfication { siren = siren, confidenceSiren = 95, page = 1 };
                 document.ajoutePage(page);
             }
 
             var factures = BRIDATOMirf.Decoupe(document);
 
-            Assert.Equal(new[] { 1, 2 }, factures.Select(f => f.pages.Single().numeroPage));
+            Assert.Equal(new[] { "1,2", "3", "4" }, factures.Select(f => string.Join(",", f.pages.Select(p => p.numeroPage))));
+        }
+
+        /// <summary>
+        /// Une page analysée : son numéro imprimé est son rang, son repère de page est en bas à droite.
+        /// </summary>
+        static BRIDATOMirf.PageAnalysee PageAnalysee(int id, string piece, string repere, int pageMax = 2)
+        {
+            var facture = piece == null ? null : new BRIDATOMirf.Facture { Piece = new BRIDATOMirf.positionMot { text = piece } };
+            return new BRIDATOMirf.PageAnalysee(id, new OCRPage { numeroPage = id }, facture)
+            {
+                pageMax = pageMax,
+                motInformationNumeroPage = repere == null ? null : new BRIDATOMirf.positionMot { text = repere, left = 2000, top = 3300, right = 2160, bottom = 3330 }
+            };
+        }
+
+        static string[] Documents(BRIDATOMirf.DocumentAnalyse[] documents) =>
+            documents.Select(d => string.Join(",", d.pagesAnalysees.Select(p => p.idPage))).ToArray();
+
+        static BRIDATOMirf.DocumentAnalyse Analysees(params BRIDATOMirf.PageAnalysee[] pages) =>
+            new BRIDATOMirf.DocumentAnalyse { pagesAnalysees = pages.ToList() };
+
+        [Fact]
+        public void Le_decoupage_d_une_analyse_regroupe_les_pages_voisines_et_les_memes_reperes()
+        {
+            // Agressif : la page 1 rejoint la facture F1 par l'arrière, la page 3 par l'avant.
+            Assert.Equal(new[] { "1,2,3,6" }, Documents(BRIDATOMirf.DecoupeDocumentAnalyse(Analysees(
+                PageAnalysee(1, null, "Page 1/6", 6), PageAnalysee(2, "F1", "Page 2/6", 6), PageAnalysee(3, null, "Page 3/6", 6), PageAnalysee(6, "F1", "Page 6/6", 6)), true)));
+            // Agressif : les deux dernières pages se suivent.
+            Assert.Equal(new[] { "1,2" }, Documents(BRIDATOMirf.DecoupeDocumentAnalyse(Analysees(PageAnalysee(1, null, "Page 1/2"), PageAnalysee(2, null, "Page 2/2")), true)));
+
+            // Très agressif : deux paires de pages, chacune avec son repère.
+            var paires = new[] { PageAnalysee(1, null, "Page 1/2"), PageAnalysee(2, null, "Page 2/2"), PageAnalysee(3, null, "Page 1 sur 2"), PageAnalysee(4, null, "Page 2 sur 2") };
+            Assert.Equal(new[] { "1,2", "3,4" }, Documents(BRIDATOMirf.DecoupeDocumentAnalyse(Analysees(paires), false, true)));
+
+            // Pondéré très agressif : deux paires par numéro, et une page sans facture ni repère reste seule.
+            Assert.Equal(new[] { "1,2", "3,4", "5" }, Documents(BRIDATOMirf.DecoupeDocumentAnalysePonderation(Analysees(
+                PageAnalysee(1, "FA", "Page 1/2"), PageAnalysee(2, "FA", "Page 2/2"), PageAnalysee(3, "FB", "Page 1/2"), PageAnalysee(4, "FB", "Page 2/2"), PageAnalysee(5, null, null)), false, true)));
         }
     }
 }

@@ -156,14 +156,15 @@ namespace MIRF.Mirf
                 {
                     string value = match.Value;
                     // "sur" becomes "/" so that one Split covers both forms. For example, "3 sur 5
-                    // " gives ["3 ", " 5 "]; int.Parse accepts the surrounding whitespace.
+                    // " gives ["3 ", " 5 "]; int.TryParse accepts the surrounding whitespace.
                     value = match.Value.Replace("sur", "/").Replace("SUR", "/");
                     string[] nombre = value.Split('/');
-                    int pageNumero = int.Parse(nombre[0]);
-                    int maxNumber = int.Parse(nombre[1]);
+                    int pageNumero, maxNumber;
 
-                    // Here the limit is "50 or less", and the page must not exceed the count.
-                    if (pageNumero <= maxNumber && pageNumero <= 50)
+                    // Here the limit is "50 or less", and the page must not exceed the count. A
+                    // number too long for an int is no page marker.
+                    if (int.TryParse(nombre[0], out pageNumero) && int.TryParse(nombre[1], out maxNumber)
+                        && pageNumero <= maxNumber && pageNumero <= 50)
                     {
                         positionMot position = new positionMot();
                         position.idPage = idPage;
@@ -283,7 +284,7 @@ namespace MIRF.Mirf
 
             // The "null" placeholder never matches anything, not even another placeholder at the
             // same position.
-            if (mot1.text == "null" || mot2.text == "null")
+            if (mot1?.text == "null" || mot2?.text == "null")
             {
                 retour = false;
             }
@@ -457,6 +458,10 @@ namespace MIRF.Mirf
                     unJointer.classeConfidence = page.informationsFacture.confidenceSiren;
                     resultatPlus.Add(page.numeroPage, page.informationsFacture.siren);
                     resultatClasseConfiance.Add(page.numeroPage, page.informationsFacture.siren);
+                    // Its page marker, so that it can be the reference page of its siren group.
+                    unJointer.leMot = ExtracteurFactures.getInfoNumPage(page.caracteres, unJointer.idDeDecoupage)[0];
+                    if (unJointer.leMot.text == "null")
+                        unJointer.leMot = ExtracteurFactures.getInfoNumPageRattrapage(page.caracteres, unJointer.idDeDecoupage)[0];
                 }
                 else if (page.informationsFacture != null
                          && page.informationsFacture.confidenceSiren > 49
@@ -472,7 +477,7 @@ namespace MIRF.Mirf
                 {
                     // Page suspicieuse.
                     unJointer.classe = "null";
-                    // Only suspicious pages get leMot. On the other pages it stays unset.
+                    // Suspicious pages get leMot here, and so do high-confidence pages above.
                     positionMot leEngrammeInfo = ExtracteurFactures.getInfoNumPage(page.caracteres, unJointer.idDeDecoupage)[0];
 
                     if (leEngrammeInfo.text == "null")
@@ -524,13 +529,14 @@ namespace MIRF.Mirf
                     int idPageDeRef = System.Convert.ToInt32(valuePleins.First());
                     lePleins = listeJointer.Find(x => x.idDeDecoupage == idPageDeRef);
 
-                    // The reference page of a siren group is never suspicious, so this test only
-                    // succeeds when its leMot has been set.
+                    // A suspicious page joins the first group whose reference page has a
+                    // marker of the same kind at the same place.
                     if (lePleins.leMot != null && isSameTexteSameRegionIdRegex(leJointer.leMot, lePleins.leMot))
                     {
                         valuePleins.Add(leJointer.idDeDecoupage.ToString());
                         lesSuspicieux.Remove(leJointer.idDeDecoupage);
                         i--;
+                        break;
                     }
                 }
             }
@@ -814,10 +820,15 @@ namespace MIRF.Mirf
                             // i takes the values -1 and then +1, which means the previous page and
                             // then the next one in scan order. After a match, i -= 2 cancels the
                             // loop step, so the search continues in the same direction from the
-                            // page just added.
+                            // page just added; the forward search starts from page j again.
                             for (int i = -1; i < 2; i += 2)
                             {
                                 pageSuspicieuse = null;
+                                if (i == 1 && pageId < unDoc.pagesAnalysees[j].idPage)
+                                {
+                                    pageId = unDoc.pagesAnalysees[j].idPage;
+                                    numeroPage = unDoc.pagesAnalysees[j].ocrPage.numeroPage;
+                                }
 
                                 pageSuspicieuse = listeDesPagesAnalyseesSuspicieuses.Where(T => T.idPage == pageId + i && T.pageMax != 1).FirstOrDefault();
                                 if (pageSuspicieuse != null)
@@ -856,8 +867,8 @@ namespace MIRF.Mirf
                     int idPage;
                     int pageNb;
                     PageAnalysee pageSuspicieuse1;
-                    // The bound leaves out the last two remaining pages as starting points.
-                    for (int j = 0; j < listeDesPagesAnalyseesSuspicieuses.Count - 2; j++)
+                    // The last remaining page has no next page, so it starts no chain.
+                    for (int j = 0; j < listeDesPagesAnalyseesSuspicieuses.Count - 1; j++)
                     {
                         PageAnalysee pageSuspicieuse = listeDesPagesAnalyseesSuspicieuses[j];
                         if (pageSuspicieuse.pageMax == 1)
@@ -964,6 +975,8 @@ namespace MIRF.Mirf
                             {
                                 listTmpPart2.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
                                 listeDesPagesAnalyseesSuspicieuses.Remove(listeDesPagesAnalyseesSuspicieuses[j]);
+                                // A page removed below i moves page i down one slot.
+                                if (j < i) i--;
                             }
                             else if (listeDesPagesAnalyseesSuspicieuses[i].idPage != listeDesPagesAnalyseesSuspicieuses[j].idPage
                                      && !string.IsNullOrWhiteSpace(listeDesPagesAnalyseesSuspicieuses[i].facture?.Piece?.text))
@@ -973,6 +986,7 @@ namespace MIRF.Mirf
                                 {
                                     listTmpPart2.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
                                     listeDesPagesAnalyseesSuspicieuses.Remove(listeDesPagesAnalyseesSuspicieuses[j]);
+                                    if (j < i) i--;
                                 }
                             }
                         }
@@ -983,6 +997,8 @@ namespace MIRF.Mirf
                             listeDesPagesAnalyseesSuspicieuses.Remove(listeDesPagesAnalyseesSuspicieuses[i]);
                             listTmpPart2.isRegroupe = true;
                             listeDocs.Add(listTmpPart2);
+                            // Page i was removed, so the page now in slot i is examined next.
+                            i--;
                         }
                     }
                 }
@@ -1052,7 +1068,7 @@ namespace MIRF.Mirf
                     from
                         pageVide in listeDesPagesAnalyseesSuspicieuses
                     where
-                        pageVide.facture.tiers != null
+                        pageVide.facture?.tiers != null
                     group
                         pageVide by pageVide.facture.tiers.compte;
 
@@ -1103,14 +1119,14 @@ namespace MIRF.Mirf
                             int positionPageDuCentre = 0;
 
                             if (unDoc.pagesAnalysees[0].facture.Piece != null
-                                && listeDesPagesAnalyseesSuspicieuses[i].facture.Piece != null
+                                && listeDesPagesAnalyseesSuspicieuses[i].facture?.Piece != null
                                 && unDoc.pagesAnalysees[0].facture.Piece.text == listeDesPagesAnalyseesSuspicieuses[i].facture.Piece.text)
                             {
                                 positionPageDuCentre = positionPageDuCentre + 50;
                             }
 
                             if (unDoc.pagesAnalysees[0].facture.tiers != null
-                                && unDoc.pagesAnalysees.TrueForAll(X => X.facture.tiers == null || X.facture.tiers == listeDesPagesAnalyseesSuspicieuses[i].facture.tiers))
+                                && unDoc.pagesAnalysees.TrueForAll(X => X.facture.tiers == null || X.facture.tiers == listeDesPagesAnalyseesSuspicieuses[i].facture?.tiers))
                             {
                                 positionPageDuCentre = positionPageDuCentre + 50;
                             }
@@ -1150,15 +1166,15 @@ namespace MIRF.Mirf
                         for (int j = i + 1; j < NbPagesRestantes; j++)
                         {
                             int critPoids = 0;
-                            if (listeDesPagesAnalyseesSuspicieuses[j].facture.Piece != null
-                                && listeDesPagesAnalyseesSuspicieuses[i].facture.Piece != null
+                            if (listeDesPagesAnalyseesSuspicieuses[j].facture?.Piece != null
+                                && listeDesPagesAnalyseesSuspicieuses[i].facture?.Piece != null
                                 && listeDesPagesAnalyseesSuspicieuses[j].facture.Piece.text == listeDesPagesAnalyseesSuspicieuses[i].facture.Piece.text)
                             {
                                 critPoids = critPoids + 50;
                             }
 
-                            if (listeDesPagesAnalyseesSuspicieuses[j].facture.tiers != null
-                                && listTmpPart2.pagesAnalysees.TrueForAll(X => X.facture.tiers == null || X.facture.tiers == listeDesPagesAnalyseesSuspicieuses[j].facture.tiers))
+                            if (listeDesPagesAnalyseesSuspicieuses[j].facture?.tiers != null
+                                && listTmpPart2.pagesAnalysees.TrueForAll(X => X.facture?.tiers == null || X.facture.tiers == listeDesPagesAnalyseesSuspicieuses[j].facture.tiers))
                             {
                                 critPoids = critPoids + 50;
                             }
@@ -1190,6 +1206,8 @@ namespace MIRF.Mirf
                                 listeDesPagesAnalyseesSuspicieuses.Remove(page);
                                 NbPagesRestantes--;
                             }
+                            // Page i was removed, so the page now in slot i is a start too.
+                            i--;
                         }
                     }
                 }
