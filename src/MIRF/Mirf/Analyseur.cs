@@ -482,7 +482,7 @@ namespace MIRF.Mirf
                     case 4:
                         datevalide = DateTime.TryParseExact(retour.text, "yyyy", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
                         break;
-                    case 7:
+                    case 7 when !char.IsDigit(retour.text[4]):
                         datevalide = DateTime.TryParseExact(retour.text.Substring(0,4) + retour.text.Substring(5,2), "yyyyMM", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
                         break;
                     case 6:
