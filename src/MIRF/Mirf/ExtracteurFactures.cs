@@ -478,16 +478,16 @@ namespace MIRF.Mirf
                     // Page suspicieuse.
                     unJointer.classe = "null";
                     // Suspicious pages get leMot here, and so do high-confidence pages above.
-                    positionMot leEngrammeInfo = ExtracteurFactures.getInfoNumPage(page.caracteres, unJointer.idDeDecoupage)[0];
+                    positionMot motNumeroPage = ExtracteurFactures.getInfoNumPage(page.caracteres, unJointer.idDeDecoupage)[0];
 
-                    if (leEngrammeInfo.text == "null")
+                    if (motNumeroPage.text == "null")
                     {
-                        leEngrammeInfo = ExtracteurFactures.getInfoNumPageRattrapage(page.caracteres, unJointer.idDeDecoupage)[0];
+                        motNumeroPage = ExtracteurFactures.getInfoNumPageRattrapage(page.caracteres, unJointer.idDeDecoupage)[0];
                     }
 
                     // A page with no marker ends up with page number 0.
-                    unJointer.leNumDePage = ExtracteurFactures.getNumeroPage(leEngrammeInfo.text);
-                    unJointer.leMot = leEngrammeInfo;
+                    unJointer.leNumDePage = ExtracteurFactures.getNumeroPage(motNumeroPage.text);
+                    unJointer.leMot = motNumeroPage;
                     lesSuspicieux.Add(page.numeroPage);
                     resultatPlus.Add(page.numeroPage, "null");
                 }
@@ -518,20 +518,18 @@ namespace MIRF.Mirf
             // Compare le bloc à chaque fois qu'un bloc suspicieux est analysé.
             for (int i = 0; i < lesSuspicieux.Count; i++)
             {
-                Jointer leJointer = new Jointer();
                 // The index goes back by one after each removal, so the element that moved into
                 // slot i is examined too.
-                leJointer = listeJointer.Find(x => x.idDeDecoupage == lesSuspicieux[i]);
+                Jointer leJointer = listeJointer.Find(x => x.idDeDecoupage == lesSuspicieux[i]);
 
                 foreach (List<string> valuePleins in groupePlein)
                 {
-                    Jointer lePleins = new Jointer();
                     int idPageDeRef = System.Convert.ToInt32(valuePleins.First());
-                    lePleins = listeJointer.Find(x => x.idDeDecoupage == idPageDeRef);
+                    Jointer leJointerDuGroupe = listeJointer.Find(x => x.idDeDecoupage == idPageDeRef);
 
                     // A suspicious page joins the first group whose reference page has a
                     // marker of the same kind at the same place.
-                    if (lePleins.leMot != null && isSameTexteSameRegionIdRegex(leJointer.leMot, lePleins.leMot))
+                    if (leJointerDuGroupe.leMot != null && isSameTexteSameRegionIdRegex(leJointer.leMot, leJointerDuGroupe.leMot))
                     {
                         valuePleins.Add(leJointer.idDeDecoupage.ToString());
                         lesSuspicieux.Remove(leJointer.idDeDecoupage);
@@ -545,8 +543,7 @@ namespace MIRF.Mirf
             for (int i = 0; i < lesSuspicieux.Count - 1; i++)
             {
                 List<string> blocCourant = new List<string>();
-                Jointer leDeReference = new Jointer();
-                leDeReference = listeJointer.Find(x => x.idDeDecoupage == lesSuspicieux[i]);
+                Jointer leDeReference = listeJointer.Find(x => x.idDeDecoupage == lesSuspicieux[i]);
 
                 blocCourant.Add(leDeReference.idDeDecoupage.ToString());
 
@@ -568,8 +565,7 @@ namespace MIRF.Mirf
                         break;
                     }
 
-                    Jointer pageaComparer = new Jointer();
-                    pageaComparer = listeJointer.Find(x => x.idDeDecoupage == lesSuspicieux[j]);
+                    Jointer pageaComparer = listeJointer.Find(x => x.idDeDecoupage == lesSuspicieux[j]);
 
                     // While the block is alone, any marker containing the digit 1 ends the search.
                     // This includes "10" or "21". A "1 of 1" page always ends it.
@@ -617,77 +613,77 @@ namespace MIRF.Mirf
             }
 
             // Il faut maintenant ordonner les pages dans l'ordre des blocs.
-            List<List<Jointer>> bloccs = new List<List<Jointer>>();
+            List<List<Jointer>> blocs = new List<List<Jointer>>();
             for (int i = 0; i < groupePlein.Count; i++)
             {
                 List<string> leGroupe = groupePlein[i];
-                List<Jointer> blocc = new List<Jointer>();
+                List<Jointer> bloc = new List<Jointer>();
 
                 foreach (string idPage in leGroupe)
                 {
-                    Jointer leTomate = listeJointer.Find(x => x.idDeDecoupage.ToString() == idPage);
-                    blocc.Add(leTomate);
+                    Jointer leJointer = listeJointer.Find(x => x.idDeDecoupage.ToString() == idPage);
+                    bloc.Add(leJointer);
                 }
 
-                bloccs.Add(blocc);
+                blocs.Add(bloc);
             }
 
-            List<List<string>> mon20eTourSVP = new List<List<string>>();
-            List<string> bloccMax = new List<string>();
-            foreach (List<Jointer> titine in bloccs)
+            List<List<string>> pagesParFacture = new List<List<string>>();
+            List<string> blocOrdonne = new List<string>();
+            foreach (List<Jointer> unBloc in blocs)
             {
-                bloccMax = new List<string>();
-                List<Jointer> blocc = titine;
-                Jointer maRef = new Jointer();
-                if (blocc.Count == 1)
+                blocOrdonne = new List<string>();
+                List<Jointer> bloc = unBloc;
+                Jointer maRef;
+                if (bloc.Count == 1)
                 {
-                    bloccMax.Add(blocc[0].idDeDecoupage.ToString());
-                    mon20eTourSVP.Add(bloccMax);
+                    blocOrdonne.Add(bloc[0].idDeDecoupage.ToString());
+                    pagesParFacture.Add(blocOrdonne);
                 }
                 else
                 {
-                    int nombreDePages = blocc.Count;
+                    int nombreDePages = bloc.Count;
                     // Pages are ordered by printed number, then by scan position, so equal numbers
                     // keep their scan order.
-                    blocc = blocc.OrderBy(X => X.leNumDePage).ThenBy(X => X.idDeDecoupage).ToList();
+                    bloc = bloc.OrderBy(X => X.leNumDePage).ThenBy(X => X.idDeDecoupage).ToList();
 
                     // Each pass starts a chain at a page numbered 1 and follows 2, 3 and so on.
                     // Each chain becomes one invoice, and further passes look for another page 1
                     // among what remains.
                     while (nombreDePages > 0)
                     {
-                        bloccMax = new List<string>();
-                        maRef = blocc.Where(X => X.leNumDePage == 1).FirstOrDefault();
+                        blocOrdonne = new List<string>();
+                        maRef = bloc.Where(X => X.leNumDePage == 1).FirstOrDefault();
 
                         // With no page numbered 1 left, every remaining page of the group becomes
                         // its own invoice.
                         if (maRef == null || maRef.leNumDePage == 0)
                         {
-                            foreach (Jointer jointer in blocc)
+                            foreach (Jointer jointer in bloc)
                             {
-                                bloccMax = new List<string>();
-                                bloccMax.Add(jointer.idDeDecoupage.ToString());
-                                mon20eTourSVP.Add(bloccMax);
+                                blocOrdonne = new List<string>();
+                                blocOrdonne.Add(jointer.idDeDecoupage.ToString());
+                                pagesParFacture.Add(blocOrdonne);
                                 nombreDePages--;
                             }
                         }
                         else
                         {
                             // Attention !!!! on ne met pas la page 3 avant la page 2 !!!
-                            while (blocc.Any(X => X.leNumDePage == maRef.leNumDePage + 1))
+                            while (bloc.Any(X => X.leNumDePage == maRef.leNumDePage + 1))
                             {
-                                bloccMax.Add(maRef.idDeDecoupage.ToString());
-                                blocc.Remove(maRef);
+                                blocOrdonne.Add(maRef.idDeDecoupage.ToString());
+                                bloc.Remove(maRef);
                                 nombreDePages--;
                                 // First() does not throw here, because the while condition just
                                 // checked that such a page exists.
-                                maRef = blocc.Where(X => X.leNumDePage == maRef.leNumDePage + 1).First();
+                                maRef = bloc.Where(X => X.leNumDePage == maRef.leNumDePage + 1).First();
                             }
 
-                            bloccMax.Add(maRef.idDeDecoupage.ToString());
+                            blocOrdonne.Add(maRef.idDeDecoupage.ToString());
 
-                            blocc.Remove(maRef);
-                            mon20eTourSVP.Add(bloccMax);
+                            bloc.Remove(maRef);
+                            pagesParFacture.Add(blocOrdonne);
                             nombreDePages--;
                         }
                     }
@@ -696,11 +692,11 @@ namespace MIRF.Mirf
 
             // Distinct on List<string> compares references, so only the very same list instance
             // would be merged.
-            mon20eTourSVP = mon20eTourSVP.Distinct().ToList();
+            pagesParFacture = pagesParFacture.Distinct().ToList();
 
             // Retourne le tableau de liste formées.
             List<OCRDocument> listeDocs = new List<OCRDocument>();
-            foreach (List<string> liste in mon20eTourSVP)
+            foreach (List<string> liste in pagesParFacture)
             {
                 OCRDocument unDoc = new OCRDocument();
                 List<OCRPage> lesPages = new List<OCRPage>();
@@ -763,39 +759,39 @@ namespace MIRF.Mirf
                 // with a count of 1 are left out, and a group needs at least two pages.
                 var regroupementIdRegex =
                     from
-                        pageVide in listeDesPagesAnalyseesSuspicieuses
+                        pageAnalysee in listeDesPagesAnalyseesSuspicieuses
                     where
-                        pageVide.facture?.Piece != null && !string.IsNullOrEmpty(pageVide.facture.Piece.text) &&
-                        pageVide.pageMax != 1
+                        pageAnalysee.facture?.Piece != null && !string.IsNullOrEmpty(pageAnalysee.facture.Piece.text) &&
+                        pageAnalysee.pageMax != 1
                     group
-                        pageVide by new string(Utils.SansAccent(pageVide.facture.Piece.text).Where(x => Char.IsLetterOrDigit(x)).ToArray()).ToUpper()
+                        pageAnalysee by new string(Utils.SansAccent(pageAnalysee.facture.Piece.text).Where(x => Char.IsLetterOrDigit(x)).ToArray()).ToUpper()
                     into
-                        its
-                    where its.Count() > 1
-                    select its;
+                        groupe
+                    where groupe.Count() > 1
+                    select groupe;
 
                 foreach (IGrouping<string, PageAnalysee> item in regroupementIdRegex)
                 {
-                    DocumentAnalyse unDouc = new DocumentAnalyse();
+                    DocumentAnalyse unDoc = new DocumentAnalyse();
                     foreach (PageAnalysee unePage in item)
                     {
                         // A repeated printed page number is kept only once, with the first
                         // occurrence winning. Pages numbered 0 or less are always added.
-                        if (unePage.ocrPage.numeroPage <= 0 || !unDouc.pagesAnalysees.Any(T => T.ocrPage.numeroPage == unePage.ocrPage.numeroPage))
+                        if (unePage.ocrPage.numeroPage <= 0 || !unDoc.pagesAnalysees.Any(T => T.ocrPage.numeroPage == unePage.ocrPage.numeroPage))
                         {
-                            unDouc.pagesAnalysees.Add(unePage);
+                            unDoc.pagesAnalysees.Add(unePage);
                         }
                     }
 
-                    if (unDouc.pagesAnalysees.Count >= 2)
+                    if (unDoc.pagesAnalysees.Count >= 2)
                     {
-                        foreach (PageAnalysee pageT in unDouc.pagesAnalysees)
+                        foreach (PageAnalysee pageT in unDoc.pagesAnalysees)
                         {
                             listeDesPagesAnalyseesSuspicieuses.Remove(pageT);
                         }
 
-                        unDouc.isRegroupe = true;
-                        listeDocs.Add(unDouc);
+                        unDoc.isRegroupe = true;
+                        listeDocs.Add(unDoc);
                     }
                 }
 
@@ -866,7 +862,7 @@ namespace MIRF.Mirf
                     //// Pour chaque page pas affecté lors des itérations précedentes, on regarde si des pages tout proches dans le document peuvent correspondre
                     int idPage;
                     int pageNb;
-                    PageAnalysee pageSuspicieuse1;
+                    PageAnalysee pageSuivante;
                     // The last remaining page has no next page, so it starts no chain.
                     for (int j = 0; j < listeDesPagesAnalyseesSuspicieuses.Count - 1; j++)
                     {
@@ -879,32 +875,32 @@ namespace MIRF.Mirf
                         idPage = pageSuspicieuse.idPage;
                         pageNb = pageSuspicieuse.ocrPage.numeroPage;
 
-                        pageSuspicieuse1 = null;
-                        DocumentAnalyse listTmpPart1 = new DocumentAnalyse();
+                        pageSuivante = null;
+                        DocumentAnalyse docChaine = new DocumentAnalyse();
                         // The chain follows scan order forwards only, one page at a time, and
                         // stops at the first page that fits neither test.
-                        while ((pageSuspicieuse1 = listeDesPagesAnalyseesSuspicieuses.Where(T => T.idPage == idPage + 1 && T.pageMax != 1).FirstOrDefault()) != null)
+                        while ((pageSuivante = listeDesPagesAnalyseesSuspicieuses.Where(T => T.idPage == idPage + 1 && T.pageMax != 1).FirstOrDefault()) != null)
                         {
                             if (pageSuspicieuse.motInformationNumeroPage != null
-                                && pageSuspicieuse1.motInformationNumeroPage != null
-                                && pageSuspicieuse1.pageMax == pageSuspicieuse.pageMax
-                                && pageNb + 1 == pageSuspicieuse1.ocrPage.numeroPage
-                                && !listTmpPart1.pagesAnalysees.Any(T => T.ocrPage.numeroPage == pageSuspicieuse1.ocrPage.numeroPage)
-                                && isSameTexteSameRegionIdRegex(pageSuspicieuse.motInformationNumeroPage, pageSuspicieuse1.motInformationNumeroPage))
+                                && pageSuivante.motInformationNumeroPage != null
+                                && pageSuivante.pageMax == pageSuspicieuse.pageMax
+                                && pageNb + 1 == pageSuivante.ocrPage.numeroPage
+                                && !docChaine.pagesAnalysees.Any(T => T.ocrPage.numeroPage == pageSuivante.ocrPage.numeroPage)
+                                && isSameTexteSameRegionIdRegex(pageSuspicieuse.motInformationNumeroPage, pageSuivante.motInformationNumeroPage))
                             {
-                                listTmpPart1.pagesAnalysees.Add(pageSuspicieuse1);
-                                listeDesPagesAnalyseesSuspicieuses.Remove(pageSuspicieuse1);
-                                idPage = pageSuspicieuse1.idPage;
-                                pageNb = pageSuspicieuse1.ocrPage.numeroPage;
+                                docChaine.pagesAnalysees.Add(pageSuivante);
+                                listeDesPagesAnalyseesSuspicieuses.Remove(pageSuivante);
+                                idPage = pageSuivante.idPage;
+                                pageNb = pageSuivante.ocrPage.numeroPage;
                             }
                             else if (!string.IsNullOrWhiteSpace(pageSuspicieuse?.facture?.Piece?.text)
-                                     && !string.IsNullOrWhiteSpace(pageSuspicieuse1.facture?.Piece?.text)
-                                     && pageSuspicieuse1.facture.Piece.text.Equals(pageSuspicieuse.facture.Piece.text))
+                                     && !string.IsNullOrWhiteSpace(pageSuivante.facture?.Piece?.text)
+                                     && pageSuivante.facture.Piece.text.Equals(pageSuspicieuse.facture.Piece.text))
                             {
-                                listTmpPart1.pagesAnalysees.Add(pageSuspicieuse1);
-                                listeDesPagesAnalyseesSuspicieuses.Remove(pageSuspicieuse1);
-                                idPage = pageSuspicieuse1.idPage;
-                                pageNb = pageSuspicieuse1.ocrPage.numeroPage;
+                                docChaine.pagesAnalysees.Add(pageSuivante);
+                                listeDesPagesAnalyseesSuspicieuses.Remove(pageSuivante);
+                                idPage = pageSuivante.idPage;
+                                pageNb = pageSuivante.ocrPage.numeroPage;
                             }
                             else
                             {
@@ -912,17 +908,17 @@ namespace MIRF.Mirf
                             }
                         }
 
-                        if (listTmpPart1.pagesAnalysees.Count > 0)
+                        if (docChaine.pagesAnalysees.Count > 0)
                         {
                             // The starting page is added last. The final sort puts it back in
                             // place.
-                            listTmpPart1.pagesAnalysees.Add(pageSuspicieuse);
+                            docChaine.pagesAnalysees.Add(pageSuspicieuse);
                             listeDesPagesAnalyseesSuspicieuses.Remove(pageSuspicieuse);
                             // The starting page was removed, so j goes back by one to examine the
                             // page that moved into its slot.
                             j--;
-                            listTmpPart1.isRegroupe = true;
-                            listeDocs.Add(listTmpPart1);
+                            docChaine.isRegroupe = true;
+                            listeDocs.Add(docChaine);
                         }
                     }
                 }
@@ -961,7 +957,7 @@ namespace MIRF.Mirf
                     // Il existe des factures d'une seule page, nous cherchons si d'autres pages peuvent s'y rattacher
                     for (int i = 0; i < listeDesPagesAnalyseesSuspicieuses.Count; i++)
                     {
-                        DocumentAnalyse listTmpPart2 = new DocumentAnalyse();
+                        DocumentAnalyse docRegroupe = new DocumentAnalyse();
                         // Voir si on ajoute la page
                         for (int j = listeDesPagesAnalyseesSuspicieuses.Count - 1; j >= 0; j--)
                         {
@@ -970,10 +966,10 @@ namespace MIRF.Mirf
                                 && listeDesPagesAnalyseesSuspicieuses[j].motInformationNumeroPage != null
                                 && listeDesPagesAnalyseesSuspicieuses[i].pageMax == listeDesPagesAnalyseesSuspicieuses[j].pageMax
                                 && listeDesPagesAnalyseesSuspicieuses[i].ocrPage.numeroPage != listeDesPagesAnalyseesSuspicieuses[j].ocrPage.numeroPage
-                                && !listTmpPart2.pagesAnalysees.Any(T => T.ocrPage.numeroPage == listeDesPagesAnalyseesSuspicieuses[j].ocrPage.numeroPage)
+                                && !docRegroupe.pagesAnalysees.Any(T => T.ocrPage.numeroPage == listeDesPagesAnalyseesSuspicieuses[j].ocrPage.numeroPage)
                                 && isSameTexteSameRegionIdRegex(listeDesPagesAnalyseesSuspicieuses[j].motInformationNumeroPage, listeDesPagesAnalyseesSuspicieuses[i].motInformationNumeroPage))
                             {
-                                listTmpPart2.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
+                                docRegroupe.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
                                 listeDesPagesAnalyseesSuspicieuses.Remove(listeDesPagesAnalyseesSuspicieuses[j]);
                                 // A page removed below i moves page i down one slot.
                                 if (j < i) i--;
@@ -984,19 +980,19 @@ namespace MIRF.Mirf
                                 if (!string.IsNullOrWhiteSpace(listeDesPagesAnalyseesSuspicieuses[j].facture?.Piece?.text)
                                     && listeDesPagesAnalyseesSuspicieuses[i].facture.Piece.text.Equals(listeDesPagesAnalyseesSuspicieuses[j].facture.Piece.text))
                                 {
-                                    listTmpPart2.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
+                                    docRegroupe.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
                                     listeDesPagesAnalyseesSuspicieuses.Remove(listeDesPagesAnalyseesSuspicieuses[j]);
                                     if (j < i) i--;
                                 }
                             }
                         }
 
-                        if (listTmpPart2.pagesAnalysees.Count > 0)
+                        if (docRegroupe.pagesAnalysees.Count > 0)
                         {
-                            listTmpPart2.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[i]);
+                            docRegroupe.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[i]);
                             listeDesPagesAnalyseesSuspicieuses.Remove(listeDesPagesAnalyseesSuspicieuses[i]);
-                            listTmpPart2.isRegroupe = true;
-                            listeDocs.Add(listTmpPart2);
+                            docRegroupe.isRegroupe = true;
+                            listeDocs.Add(docRegroupe);
                             // Page i was removed, so the page now in slot i is examined next.
                             i--;
                         }
@@ -1066,44 +1062,44 @@ namespace MIRF.Mirf
                 // Pages are grouped first by supplier account and then by invoice number.
                 var regroupementPieceId =
                     from
-                        pageVide in listeDesPagesAnalyseesSuspicieuses
+                        pageAnalysee in listeDesPagesAnalyseesSuspicieuses
                     where
-                        pageVide.facture?.tiers != null
+                        pageAnalysee.facture?.tiers != null
                     group
-                        pageVide by pageVide.facture.tiers.compte;
+                        pageAnalysee by pageAnalysee.facture.tiers.compte;
 
                 foreach (IGrouping<string, PageAnalysee> item in regroupementPieceId)
                 {
                     IEnumerable<IGrouping<string, PageAnalysee>> regroupementIdRegexItem =
                         from
-                            pageVide in item
+                            pageAnalysee in item
                         where
-                            pageVide.facture != null && pageVide.facture.Piece != null && !string.IsNullOrEmpty(pageVide.facture.Piece.text)
+                            pageAnalysee.facture != null && pageAnalysee.facture.Piece != null && !string.IsNullOrEmpty(pageAnalysee.facture.Piece.text)
                         group
-                            pageVide by pageVide.facture.Piece.text
+                            pageAnalysee by pageAnalysee.facture.Piece.text
                         into
-                            its
-                        where its.Count() > 1
-                        select its;
+                            groupe
+                        where groupe.Count() > 1
+                        select groupe;
 
                     foreach (IGrouping<string, PageAnalysee> itemId in regroupementIdRegexItem)
                     {
                         List<PageAnalysee> itemTriee = itemId.ToList();
-                        DocumentAnalyse unDouc = new DocumentAnalyse();
+                        DocumentAnalyse unDoc = new DocumentAnalyse();
                         foreach (PageAnalysee unePage in itemTriee)
                         {
                             // The first page is the reference. With parColonne, only the
                             // horizontal overlap of the invoice number decides.
-                            if (unDouc.pagesAnalysees.Count <= 0 || IsSameTexteSameRegion(unDouc.pagesAnalysees[0].facture.Piece, unePage.facture.Piece, true))
+                            if (unDoc.pagesAnalysees.Count <= 0 || IsSameTexteSameRegion(unDoc.pagesAnalysees[0].facture.Piece, unePage.facture.Piece, true))
                             {
-                                unDouc.pagesAnalysees.Add(unePage);
+                                unDoc.pagesAnalysees.Add(unePage);
                                 listeDesPagesAnalyseesSuspicieuses.Remove(unePage);
                             }
                         }
 
                         // The document is added even when the column test leaves it with a single
                         // page.
-                        listeDocs.Add(unDouc);
+                        listeDocs.Add(unDoc);
                     }
                 }
 
@@ -1116,33 +1112,33 @@ namespace MIRF.Mirf
                         for (int i = listeDesPagesAnalyseesSuspicieuses.Count - 1; i >= 0; i--)
                         {
                             // Voir si on ajoute la page.
-                            int positionPageDuCentre = 0;
+                            int critPoids = 0;
 
                             if (unDoc.pagesAnalysees[0].facture.Piece != null
                                 && listeDesPagesAnalyseesSuspicieuses[i].facture?.Piece != null
                                 && unDoc.pagesAnalysees[0].facture.Piece.text == listeDesPagesAnalyseesSuspicieuses[i].facture.Piece.text)
                             {
-                                positionPageDuCentre = positionPageDuCentre + 50;
+                                critPoids = critPoids + 50;
                             }
 
                             if (unDoc.pagesAnalysees[0].facture.tiers != null
                                 && unDoc.pagesAnalysees.TrueForAll(X => X.facture.tiers == null || X.facture.tiers == listeDesPagesAnalyseesSuspicieuses[i].facture?.tiers))
                             {
-                                positionPageDuCentre = positionPageDuCentre + 50;
+                                critPoids = critPoids + 50;
                             }
 
                             if (unDoc.pagesAnalysees.TrueForAll(X => isSameTexteSameRegionIdRegex(X.motInformationNumeroPage, listeDesPagesAnalyseesSuspicieuses[i].motInformationNumeroPage))
                                 && unDoc.pagesAnalysees.TrueForAll(X => X.ocrPage.numeroPage != listeDesPagesAnalyseesSuspicieuses[i].ocrPage.numeroPage))
                             {
-                                positionPageDuCentre = positionPageDuCentre + 10;
+                                critPoids = critPoids + 10;
 
                                 if (listeDesPagesAnalyseesSuspicieuses[i].pageMax != 0 && unDoc.pagesAnalysees.TrueForAll(X => X.pageMax == listeDesPagesAnalyseesSuspicieuses[i].pageMax))
                                 {
-                                    positionPageDuCentre = positionPageDuCentre + 10;
+                                    critPoids = critPoids + 10;
                                 }
                             }
 
-                            if (positionPageDuCentre > 50)
+                            if (critPoids > 50)
                             {
                                 unDoc.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[i]);
                                 listeDesPagesAnalyseesSuspicieuses.Remove(listeDesPagesAnalyseesSuspicieuses[i]);
@@ -1159,8 +1155,8 @@ namespace MIRF.Mirf
                     // follow the shrinking list.
                     for (int i = 0, NbPagesRestantes = listeDesPagesAnalyseesSuspicieuses.Count; i < NbPagesRestantes - 1; i++)
                     {
-                        DocumentAnalyse listTmpPart2 = new DocumentAnalyse();
-                        listTmpPart2.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[i]);
+                        DocumentAnalyse docRegroupe = new DocumentAnalyse();
+                        docRegroupe.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[i]);
 
                         // Voir si on ajoute la page.
                         for (int j = i + 1; j < NbPagesRestantes; j++)
@@ -1174,19 +1170,19 @@ namespace MIRF.Mirf
                             }
 
                             if (listeDesPagesAnalyseesSuspicieuses[j].facture?.tiers != null
-                                && listTmpPart2.pagesAnalysees.TrueForAll(X => X.facture?.tiers == null || X.facture.tiers == listeDesPagesAnalyseesSuspicieuses[j].facture.tiers))
+                                && docRegroupe.pagesAnalysees.TrueForAll(X => X.facture?.tiers == null || X.facture.tiers == listeDesPagesAnalyseesSuspicieuses[j].facture.tiers))
                             {
                                 critPoids = critPoids + 50;
                             }
 
                             // A candidate must match every page already gathered, not only the
                             // first one.
-                            if (listTmpPart2.pagesAnalysees.TrueForAll(X => isSameTexteSameRegionIdRegex(X.motInformationNumeroPage, listeDesPagesAnalyseesSuspicieuses[j].motInformationNumeroPage))
-                                && listTmpPart2.pagesAnalysees.TrueForAll(X => X.ocrPage.numeroPage != listeDesPagesAnalyseesSuspicieuses[j].ocrPage.numeroPage))
+                            if (docRegroupe.pagesAnalysees.TrueForAll(X => isSameTexteSameRegionIdRegex(X.motInformationNumeroPage, listeDesPagesAnalyseesSuspicieuses[j].motInformationNumeroPage))
+                                && docRegroupe.pagesAnalysees.TrueForAll(X => X.ocrPage.numeroPage != listeDesPagesAnalyseesSuspicieuses[j].ocrPage.numeroPage))
                             {
                                 critPoids = critPoids + 10;
 
-                                if (listeDesPagesAnalyseesSuspicieuses[j].pageMax != 0 && listTmpPart2.pagesAnalysees.TrueForAll(X => X.pageMax == listeDesPagesAnalyseesSuspicieuses[j].pageMax))
+                                if (listeDesPagesAnalyseesSuspicieuses[j].pageMax != 0 && docRegroupe.pagesAnalysees.TrueForAll(X => X.pageMax == listeDesPagesAnalyseesSuspicieuses[j].pageMax))
                                 {
                                     critPoids = critPoids + 10;
                                 }
@@ -1194,14 +1190,14 @@ namespace MIRF.Mirf
 
                             if (critPoids > 50)
                             {
-                                listTmpPart2.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
+                                docRegroupe.pagesAnalysees.Add(listeDesPagesAnalyseesSuspicieuses[j]);
                             }
                         }
 
-                        if (listTmpPart2.pagesAnalysees.Count > 1)
+                        if (docRegroupe.pagesAnalysees.Count > 1)
                         {
-                            listeDocs.Add(listTmpPart2);
-                            foreach (PageAnalysee page in listTmpPart2.pagesAnalysees)
+                            listeDocs.Add(docRegroupe);
+                            foreach (PageAnalysee page in docRegroupe.pagesAnalysees)
                             {
                                 listeDesPagesAnalyseesSuspicieuses.Remove(page);
                                 NbPagesRestantes--;
