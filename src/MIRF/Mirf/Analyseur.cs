@@ -91,7 +91,7 @@ namespace MIRF.Mirf
         {
             ocrDoc = myOCRDoc;
             tiersencours = null;
-            ModuleEmail eModuleEmail = new ModuleEmail(this);
+            ModuleEmail moduleEmail = new ModuleEmail(this);
             ModuleTelephone moduleTelephone = new ModuleTelephone(this);
             ModuleSiren moduleSiren = new ModuleSiren(this);
 
@@ -102,7 +102,7 @@ namespace MIRF.Mirf
             {
                 pageEnCours = myOCRDoc.pages[i];
                 pageEnCours.numeroPage = i + 1;
-                eModuleEmail.Analyser();
+                moduleEmail.Analyser();
                 moduleTelephone.Analyser();
                 moduleSiren.Analyser();
 
@@ -123,10 +123,10 @@ namespace MIRF.Mirf
                         // When the recognised SIREN was not among the detected ones, it is added
                         // with one blank character. Code that reads caracteres[0] then still finds
                         // an element.
-                        List<OCRCaractere> ennf = new List<OCRCaractere>();
-                        ennf.Add(new OCRCaractere() {text = ' '});
+                        List<OCRCaractere> caractereBlanc = new List<OCRCaractere>();
+                        caractereBlanc.Add(new OCRCaractere() {text = ' '});
                         Data.sirens.Add(sirenReconuML);
-                        sirenReconuML.caracteres = ennf;
+                        sirenReconuML.caracteres = caractereBlanc;
                     }
 
                         tiersencours = Configuration.tiers.Where(x => x.siren == sirenReconuML.text).FirstOrDefault();
@@ -451,11 +451,11 @@ namespace MIRF.Mirf
         /// The word counts as an e-mail when it lies inside a detected e-mail, contains one, or has
         /// the same text.
         /// </summary>
-        public bool MotIsEmail(positionMot retour)
+        public bool MotIsEmail(positionMot mot)
         {
             if (Data.emails != null && Data.emails.Any(T =>
-                    (T.nbocrdebut <= retour.nbocrdebut && T.nbocrfin >= retour.nbocrfin) || T.text == retour.text ||
-                    (T.nbocrdebut >= retour.nbocrdebut && T.nbocrfin <= retour.nbocrfin)))
+                    (T.nbocrdebut <= mot.nbocrdebut && T.nbocrfin >= mot.nbocrfin) || T.text == mot.text ||
+                    (T.nbocrdebut >= mot.nbocrdebut && T.nbocrfin <= mot.nbocrfin)))
             {
                 return true;
             }
@@ -467,34 +467,34 @@ namespace MIRF.Mirf
         /// as a date between 0 and 730 days in the past. Example: "20240115" read in early 2025
         /// counts as a date.
         /// </summary>
-        public bool PieceIsDate(positionMot retour)
+        public bool PieceIsDate(positionMot piece)
         {
            
-            if (Utils.ListPositionMotContains(Data.fulldates.Select(x => (positionMot)x).ToList(), retour))
+            if (Utils.ListPositionMotContains(Data.fulldates.Select(x => (positionMot)x).ToList(), piece))
                 return true;
             try
             {
 
                 bool datevalide = false;
                 DateTime dateres = new DateTime();
-                switch (retour.text.Length)
+                switch (piece.text.Length)
                 {
                     case 4:
-                        datevalide = DateTime.TryParseExact(retour.text, "yyyy", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
+                        datevalide = DateTime.TryParseExact(piece.text, "yyyy", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
                         break;
-                    case 7 when !char.IsDigit(retour.text[4]):
-                        datevalide = DateTime.TryParseExact(retour.text.Substring(0,4) + retour.text.Substring(5,2), "yyyyMM", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
+                    case 7 when !char.IsDigit(piece.text[4]):
+                        datevalide = DateTime.TryParseExact(piece.text.Substring(0,4) + piece.text.Substring(5,2), "yyyyMM", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
                         break;
                     case 6:
-                        datevalide = DateTime.TryParseExact(retour.text, "yyyyMM", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
+                        datevalide = DateTime.TryParseExact(piece.text, "yyyyMM", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
                         break;
                     case 8:
-                        datevalide = DateTime.TryParseExact(retour.text, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
+                        datevalide = DateTime.TryParseExact(piece.text, "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
                         break;
                     case 10:
                         // Ten characters are read as dd?MM?yyyy and reordered to yyyyMMdd.
                         // Example: "15/01/2024" becomes "20240115".
-                        datevalide = DateTime.TryParseExact(retour.text.Substring(6, 4) + retour.text.Substring(3, 2) + retour.text.Substring(0, 2), "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
+                        datevalide = DateTime.TryParseExact(piece.text.Substring(6, 4) + piece.text.Substring(3, 2) + piece.text.Substring(0, 2), "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dateres);
                         break;
                 }
                 if (datevalide && (DateTime.Now- dateres).TotalDays < 730 && (DateTime.Now - dateres).TotalDays > 0)
@@ -833,13 +833,13 @@ namespace MIRF.Mirf
         {
             if (tiersencours?.tauxTVA == null || Configuration.tauxTVA == null)
                 return true;
-            TauxTVA[] tauxdossier = tiersencours.tauxTVA.Where(T => this.dateencours >= T.datedebutvalidité && this.dateencours <= T.datefinvalidité).ToArray();
-            TauxTVA[] tauxems = Configuration.tauxTVA.Where(T => this.dateencours >= T.datedebutvalidité && this.dateencours <= T.datefinvalidité).ToArray();
-            if (tauxdossier.Length != tauxems.Length)
+            TauxTVA[] tauxTiers = tiersencours.tauxTVA.Where(T => this.dateencours >= T.datedebutvalidité && this.dateencours <= T.datefinvalidité).ToArray();
+            TauxTVA[] tauxDossier = Configuration.tauxTVA.Where(T => this.dateencours >= T.datedebutvalidité && this.dateencours <= T.datefinvalidité).ToArray();
+            if (tauxTiers.Length != tauxDossier.Length)
                 return true;
-            for (int i = 0; i < tauxdossier.Length; i++)
+            for (int i = 0; i < tauxTiers.Length; i++)
             {
-                if (tauxdossier[i].taux != tauxems[i].taux)
+                if (tauxTiers[i].taux != tauxDossier[i].taux)
                     return true;
             }
             return false;
