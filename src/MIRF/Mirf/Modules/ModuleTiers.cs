@@ -20,8 +20,8 @@ namespace MIRF.Mirf.Modules
         }
 
         /// <summary>
-        /// Points added per kind of match; the height bonus names are the reverse of the page zones
-        /// they reward.
+        /// Points added per kind of match; the height bonuses are named after the page zone they
+        /// reward.
         /// </summary>
         private enum NiveauConfianceTiers
         {
@@ -183,25 +183,25 @@ namespace MIRF.Mirf.Modules
             if (motsTrouves.Length < 1)
                 return (int)NiveauConfianceTiers.Impossible;
 
-            int nbVeryBottomPos = motsTrouves.Where(x => x.bottom < Analyseur.iHauteur * 0.15).Count();
-            int nbBottomPos = motsTrouves.Where(x => x.top > Analyseur.iHauteur * 0.15 && x.bottom < Analyseur.iHauteur * 0.33).Count();
-            int nbUpperPos = motsTrouves.Where(x => x.top > Analyseur.iHauteur - Analyseur.iHauteur * 0.33 && x.bottom < Analyseur.iHauteur - Analyseur.iHauteur * 0.15).Count();
-            int nbUpperPosMini = motsTrouves.Where(x => x.top > Analyseur.iHauteur - Analyseur.iHauteur * 0.15).Count();
-            int restantPos = motsTrouves.Length - nbBottomPos - nbUpperPos - nbVeryBottomPos - nbUpperPosMini;
+            int nbVeryTopPos = motsTrouves.Where(x => x.bottom < Analyseur.iHauteur * 0.15).Count();
+            int nbTopPos = motsTrouves.Where(x => x.top > Analyseur.iHauteur * 0.15 && x.bottom < Analyseur.iHauteur * 0.33).Count();
+            int nbBottomPos = motsTrouves.Where(x => x.top > Analyseur.iHauteur - Analyseur.iHauteur * 0.33 && x.bottom < Analyseur.iHauteur - Analyseur.iHauteur * 0.15).Count();
+            int nbVeryBottomPos = motsTrouves.Where(x => x.top > Analyseur.iHauteur - Analyseur.iHauteur * 0.15).Count();
+            int restantPos = motsTrouves.Length - nbTopPos - nbBottomPos - nbVeryTopPos - nbVeryBottomPos;
 
-            if (nbVeryBottomPos > 0)
+            if (nbVeryTopPos > 0)
             {
                 confiancePosHauteur += (int)NiveauConfianceTiers.MotTresHaut;
             }
-            else if (nbUpperPosMini > 0)
+            else if (nbVeryBottomPos > 0)
             {
                 confiancePosHauteur += (int)NiveauConfianceTiers.MotTresBas;
             }
-            else if (nbBottomPos > 0)
+            else if (nbTopPos > 0)
             {
                 confiancePosHauteur += (int)NiveauConfianceTiers.MotHaut;
             }
-            else if (nbUpperPos > 0)
+            else if (nbBottomPos > 0)
             {
                 confiancePosHauteur += (int)NiveauConfianceTiers.MotBas;
             }
