@@ -99,17 +99,17 @@ namespace MIRF.Mirf.Modules
                                 else
                                 {
                                     //recherche la pièce à droite au même niveau que le mot clé
-                                    int nbocrdebut = Data.Pieces.Count;
+                                    int nbPiecesAvantDroite = Data.Pieces.Count;
                                     RecoPieceVersDirection(motTrouve, motPiece, directionRecherche.Droite);
                                     // If the normal search to the right added nothing, a second,
                                     // aggressive pass is run on the same keyword.
-                                    if (nbocrdebut == Data.Pieces.Count) RecoPieceVersDirection(motTrouve, motPiece, directionRecherche.Droite, false, true);
+                                    if (nbPiecesAvantDroite == Data.Pieces.Count) RecoPieceVersDirection(motTrouve, motPiece, directionRecherche.Droite, false, true);
 
                                     //recherche la pièce en dessous du mot clé
-                                    int nbocrdebut2 = Data.Pieces.Count;
+                                    int nbPiecesAvantBas = Data.Pieces.Count;
                                     RecoPieceVersDirection(motTrouve, motPiece, directionRecherche.Bas);
                                     // Same fallback for the search below the keyword.
-                                    if (nbocrdebut2 == Data.Pieces.Count) RecoPieceVersDirection(motTrouve, motPiece, directionRecherche.Bas, false, true);
+                                    if (nbPiecesAvantBas == Data.Pieces.Count) RecoPieceVersDirection(motTrouve, motPiece, directionRecherche.Bas, false, true);
 
                                    
                                 }
@@ -197,13 +197,13 @@ namespace MIRF.Mirf.Modules
             // ici on retrouve la pièce si on a reconnue "numero" et/ou mot des param. Si on ne trouve pas
             // alors on regarde le texte qu'on a obtenu grâce à la donnée client "Piece" 
             
-            var test = Data.Pieces.Where(X => X.motcle == "APPRENTISSAGEMIRF").FirstOrDefault();
+            var pieceApprise = Data.Pieces.Where(X => X.motcle == "APPRENTISSAGEMIRF").FirstOrDefault();
             // A learned candidate wins outright. The full list is kept in PiecesSave so
             // RecoPieceRegex can still look up keyword positions.
-            if (test!= null) { 
-                test.isFromApprentissage = true;
+            if (pieceApprise!= null) { 
+                pieceApprise.isFromApprentissage = true;
                 Data.PiecesSave = Data.Pieces;
-                Data.Pieces = new List<positionMotPiece> { test };
+                Data.Pieces = new List<positionMotPiece> { pieceApprise };
            }
             else
             {
@@ -236,9 +236,9 @@ namespace MIRF.Mirf.Modules
         /// Recherche des pièces à partir des mots clés trouvés pour chacun des modes de recherche
         /// </summary>
         /// <param name="motTrouve">position du mot clé trouvé</param>
-        /// <param name="ligneEnCours">ligne dont on doit analyser un texte avec DocuLook</param>
+        /// <param name="motCle">mot clé de la configuration qui a trouvé motTrouve</param>
         /// <param name="apprentissage">est ce qu'il s'agit d'un passage pour l'apprentissage</param>
-        private void RecoPieceVersDirection(BRIDATOMirf.positionMot motTrouve, string ligneEnCours, directionRecherche direction, bool apprentissage = false, bool agressif = false)
+        private void RecoPieceVersDirection(BRIDATOMirf.positionMot motTrouve, string motCle, directionRecherche direction, bool apprentissage = false, bool agressif = false)
         {
             BRIDATOMirf.positionMot pieceVersDirection;
             //recherche d'une pièce à droite de motTrouve
@@ -267,7 +267,7 @@ namespace MIRF.Mirf.Modules
             {
                 // The longer keyword is kept because the final ranking looks for specific keyword
                 // texts.
-                if (pieceTrouvee.motcle.Length < ligneEnCours.Length) pieceTrouvee.motcle = ligneEnCours;
+                if (pieceTrouvee.motcle.Length < motCle.Length) pieceTrouvee.motcle = motCle;
                 if (pieceTrouvee.nbocrdebut != newpiece.nbocrdebut)
                     pieceTrouvee.nboccur++;
                 else
@@ -275,7 +275,7 @@ namespace MIRF.Mirf.Modules
             }
             else
             {
-                newpiece.motcle = ligneEnCours;
+                newpiece.motcle = motCle;
                 BRIDATOMirf.positionMotClef positionMotClef = new BRIDATOMirf.positionMotClef(direction, motTrouve.nbocrdebut, motTrouve.nbocrfin, motTrouve.left, motTrouve.right, motTrouve.bottom, motTrouve.top, motTrouve.text, motTrouve.idPage, motTrouve.caracteres);
                 newpiece.motClef = positionMotClef;
                 newpiece.isFromApprentissage = apprentissage;
@@ -578,7 +578,7 @@ namespace MIRF.Mirf.Modules
             var mostLikelyGoodWord = Data.motPieceReconnus.OrderBy(X => X.top).First();
 
             // class de comparaison entre le FORMAT de la pièce du tiers ( celle trouvée par l'utilisateur ) et les pieces reconnues par DocuLook
-            string regexSerachPiece = Utils.ReverseRegex(Analyseur.tiersencours.intelligence.ModeleNumeroPiece);
+            string regexRecherchePiece = Utils.ReverseRegex(Analyseur.tiersencours.intelligence.ModeleNumeroPiece);
 
             MatchCollection retourregex;
             //chercher les premieres pieces qui correspondent au pattern
@@ -586,7 +586,7 @@ namespace MIRF.Mirf.Modules
             {
                 // Spaces are removed before matching, and the text of the first learned candidate
                 // that matches is replaced by the match.
-                retourregex = Regex.Matches(piece.text.Replace(" ", ""), regexSerachPiece);
+                retourregex = Regex.Matches(piece.text.Replace(" ", ""), regexRecherchePiece);
                 if (retourregex.Count > 0)
                 {
                     piece.text = retourregex[0].Value; // Comme on a trouvé un candidat pour la pièce, on remplace le text de la pièce par le résultat de la comparaison
@@ -603,7 +603,7 @@ namespace MIRF.Mirf.Modules
             // When no learned candidate fits, the whole page text is searched. A match index is
             // used directly as an index into Analyseur.caracts, which assumes fullText and caracts
             // line up one to one.
-            retourregex = Regex.Matches(Analyseur.fullText, regexSerachPiece);
+            retourregex = Regex.Matches(Analyseur.fullText, regexRecherchePiece);
             foreach (Match chaine in retourregex)
             {
                 BRIDATOMirf.positionMotPiece piece = Data.Pieces.Where(X => X.text.Equals(chaine.Value)).FirstOrDefault();
