@@ -73,7 +73,7 @@ namespace MIRF.Mirf.Modules
                         {
                             // The first two letters must be a country code accepted by RegionInfo;
                             // any exception rejects the candidate.
-                            RegionInfo r = new RegionInfo(tva.Substring(0, 2));
+                            new RegionInfo(tva.Substring(0, 2));
                         }
                         catch (Exception)
                         {
@@ -95,10 +95,10 @@ namespace MIRF.Mirf.Modules
 
                         Data.sirens.Add(pos);
 
-                        positionMot pos2 = new positionMot(i, i + nbo_pos - 1, Analyseur.IdPageEnCour);
-                        Utils.completePosition(pos2, Analyseur.caracts);
-                        pos2.text = tva;
-                        Data.tvaIntracomms.Add(pos2);
+                        positionMot posTva = new positionMot(i, i + nbo_pos - 1, Analyseur.IdPageEnCour);
+                        Utils.completePosition(posTva, Analyseur.caracts);
+                        posTva.text = tva;
+                        Data.tvaIntracomms.Add(posTva);
 
                         // Resumes at the first SIREN digit; with is_tva set, the digit branch then
                         // skips over that SIREN.
@@ -112,7 +112,7 @@ namespace MIRF.Mirf.Modules
                 }
                 else if (Char.IsDigit(Analyseur.caracts[i].text))
                 {
-                    StringBuilder sb_tva = new StringBuilder(14);
+                    StringBuilder sb_siret = new StringBuilder(14);
                     // 14 digits is a SIRET (nine SIREN digits plus five); blanks extend the window
                     // as in the VAT scan.
                     int max_pos = 14;
@@ -130,9 +130,9 @@ namespace MIRF.Mirf.Modules
                         {
                             // Length 8 means eight digits are in, so p is the ninth, the last
                             // SIREN digit.
-                            if (sb_tva.Length == 8)
+                            if (sb_siret.Length == 8)
                                 nbolast9 = p;
-                            sb_tva.Append(Analyseur.caracts[p].text);
+                            sb_siret.Append(Analyseur.caracts[p].text);
                             nbo_pos += (espace + 1);
                             espace = 0;
                         }
@@ -142,22 +142,22 @@ namespace MIRF.Mirf.Modules
                         }
                     }
 
-                    string stva = sb_tva.ToString();
+                    string siret = sb_siret.ToString();
                     if (is_tva)
                     {
                         is_tva = false;
                     }
                     else
                     {
-                        if (stva.Length >= 9 && BRIDATOChaine.isSirenValide(stva.Substring(0, 9)))
+                        if (siret.Length >= 9 && BRIDATOChaine.isSirenValide(siret.Substring(0, 9)))
                         {
                             positionMot pos = new positionMot(i, nbolast9, Analyseur.IdPageEnCour);
                             Utils.completePosition(pos, Analyseur.caracts);
-                            pos.text = stva.Substring(0, 9);
+                            pos.text = siret.Substring(0, 9);
 
                             // A valid SIRET only needs to be bounded on one side; a bare SIREN
                             // needs blanks on both sides.
-                            if (stva.Length >= 14 && BRIDATOChaine.isSiretValide(stva))
+                            if (siret.Length >= 14 && BRIDATOChaine.isSiretValide(siret))
                             {
                                 if (i > 0 && !Utils.IsEspace(Analyseur.caracts[i - 1]) &&
                                     i + nbo_pos < Analyseur.caracts.Length && !Utils.IsEspace(Analyseur.caracts[i + nbo_pos]))
@@ -194,11 +194,11 @@ namespace MIRF.Mirf.Modules
                         }
                     }
 
-                    if (stva.Length == 14 && BRIDATOChaine.isSiretValide(stva))
+                    if (siret.Length == 14 && BRIDATOChaine.isSiretValide(siret))
                     {
                         positionMot pos = new positionMot(i, i + nbo_pos - 1, Analyseur.IdPageEnCour);
                         Utils.completePosition(pos, Analyseur.pageEnCours.caracteres);
-                        pos.text = stva;
+                        pos.text = siret;
                         Data.sirets.Add(pos);
 
                         // Skips 14 characters past a SIRET and 9 past a SIREN; blanks inside the
