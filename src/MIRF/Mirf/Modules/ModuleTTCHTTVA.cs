@@ -33,33 +33,33 @@ namespace MIRF.Mirf.Modules
             // This stays null here. Each search builds the pair-sum index itself when it needs
             // one.
             Dictionary<int, List<int[]>> mtsHTParTTC2V = null; // key ttc / int array for 2 montants ht 
-            var mtsHTParTTC1T1 = new Dictionary<Montant, HashSet<MontantHT>>();
-            var mtsHTParTTC2T2 = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTCTauxZeroParTTC = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTCTauxZeroParChiffres = new Dictionary<Montant, HashSet<MontantHT>>();
             // The order matters. Recognised TTC values are tried first, then every non-zero number
             // as a possible TTC, then the sets involving a zero rate, and then single pairs,
             // non-zero rates before zero.
-            if (RecoTTCHTTVAParTTC(tauxvalide.Length, mtsHTParTTC, mtsHTParTTC2V, ref mtsHTParTTC1T1))
+            if (RecoTTCHTTVAParTTC(tauxvalide.Length, mtsHTParTTC, mtsHTParTTC2V, ref mtsHTParTTCTauxZeroParTTC))
             {
                 return;
             }
 
-            if (RecoTTCHTTVAParChiffres(tauxvalide.Length, mtsHTParTTC, mtsHTParTTC2V, ref mtsHTParTTC2T2))
+            if (RecoTTCHTTVAParChiffres(tauxvalide.Length, mtsHTParTTC, mtsHTParTTC2V, ref mtsHTParTTCTauxZeroParChiffres))
             {
                 return;
             }
 
             // The zero-rate sets set aside by the searches are added last, with the lowest weight.
-            foreach (var mtsHTParTTC1 in mtsHTParTTC1T1)
+            foreach (var mt in mtsHTParTTCTauxZeroParTTC)
             {
-                AddMontantFacture(mtsHTParTTC1.Key, mtsHTParTTC1.Value, 1);
+                AddMontantFacture(mt.Key, mt.Value, 1);
                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture))
                 {
                     return;
                 }
             }
-            foreach (var mtsHTParTTCs in mtsHTParTTC2T2)
+            foreach (var mt in mtsHTParTTCTauxZeroParChiffres)
             {
-                AddMontantFacture(mtsHTParTTCs.Key, mtsHTParTTCs.Value, 1);
+                AddMontantFacture(mt.Key, mt.Value, 1);
                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture))
                 {
                     return;
@@ -106,7 +106,7 @@ namespace MIRF.Mirf.Modules
 
         #region RecoTTCHTTVA
 
-        bool RecoTTCHTTVAParChiffres(int nbTaux, Dictionary<int, HashSet<MontantHT>> mtsHTParTTC, Dictionary<int, List<int[]>> mtsHTParTTC2V, ref Dictionary<Montant, HashSet<MontantHT>> mtsHTParTTCT2)
+        bool RecoTTCHTTVAParChiffres(int nbTaux, Dictionary<int, HashSet<MontantHT>> mtsHTParTTC, Dictionary<int, List<int[]>> mtsHTParTTC2V, ref Dictionary<Montant, HashSet<MontantHT>> mtsHTParTTCTauxZero)
         {
             // With a single rate and fewer than two TTC keys, the search over every number is not
             // run.
@@ -115,14 +115,14 @@ namespace MIRF.Mirf.Modules
                 return false;
             }
             
-            var mtsHTParTTC1T1 = new Dictionary<Montant, HashSet<MontantHT>>();
-            var mtsHTParTTC1T2 = new Dictionary<Montant, HashSet<MontantHT>>();
-            var mtsHTParTTC1T3 = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTC2Taux = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTC3Taux = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTC4Taux = new Dictionary<Montant, HashSet<MontantHT>>();
             foreach (var ttc in Data.Chiffres.Where(T=>T.value!=0)) {
                 var montantsht = RecoTTCHTTVA1taux(ttc, mtsHTParTTC);
-                if (montantsht.Count > 0 && !mtsHTParTTCT2.ContainsKey(ttc))
+                if (montantsht.Count > 0 && !mtsHTParTTCTauxZero.ContainsKey(ttc))
                 {
-                    mtsHTParTTCT2.Add(ttc, montantsht);
+                    mtsHTParTTCTauxZero.Add(ttc, montantsht);
                 }
                 // Returning early once forced zones are covered is limited to documents with at
                 // most as many detected rates as this stage handles. Otherwise the search goes on
@@ -139,9 +139,9 @@ namespace MIRF.Mirf.Modules
                         mtsHTParTTC2V = RecoTTCHTTVAGetMontants2V(mtsHTParTTC);
                     }
                     montantsht = RecoTTCHTTVA2taux(ttc, mtsHTParTTC, mtsHTParTTC2V);
-                    if (montantsht.Count > 0 && !mtsHTParTTC1T1.ContainsKey(ttc))
+                    if (montantsht.Count > 0 && !mtsHTParTTC2Taux.ContainsKey(ttc))
                     {
-                        mtsHTParTTC1T1.Add(ttc, montantsht);
+                        mtsHTParTTC2Taux.Add(ttc, montantsht);
                     }
                     if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 2)
                     {
@@ -151,9 +151,9 @@ namespace MIRF.Mirf.Modules
                     if (nbTaux != 2)
                     {
                         montantsht = RecoTTCHTTVA3taux(ttc, mtsHTParTTC, mtsHTParTTC2V);
-                        if (montantsht.Count > 0 && !mtsHTParTTC1T2.ContainsKey(ttc))
+                        if (montantsht.Count > 0 && !mtsHTParTTC3Taux.ContainsKey(ttc))
                         {
-                            mtsHTParTTC1T2.Add(ttc, montantsht);
+                            mtsHTParTTC3Taux.Add(ttc, montantsht);
                         }
                         if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 3)
                         {
@@ -162,35 +162,35 @@ namespace MIRF.Mirf.Modules
                         if (nbTaux != 3)
                         {
                             montantsht = RecoTTCHTTVA4taux(ttc, mtsHTParTTC, mtsHTParTTC2V);
-                            if (montantsht.Count > 0 && !mtsHTParTTC1T3.ContainsKey(ttc))
+                            if (montantsht.Count > 0 && !mtsHTParTTC4Taux.ContainsKey(ttc))
                             {
-                                mtsHTParTTC1T3.Add(ttc, montantsht);
+                                mtsHTParTTC4Taux.Add(ttc, montantsht);
                             }
                             if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture))
                             {
                                 return true;
                             }
-                            foreach (var mtsHTParTTC2T1 in mtsHTParTTC1T1)
+                            foreach (var mt in mtsHTParTTC2Taux)
                             {
                                 // The weight is 2, raised to 4 when the set has as many rates as
                                 // were detected.
-                                AddMontantFacture(mtsHTParTTC2T1.Key, mtsHTParTTC2T1.Value, 2 + (mtsHTParTTC2T1.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
+                                AddMontantFacture(mt.Key, mt.Value, 2 + (mt.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
                                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 2)
                                 {
                                     return true;
                                 }
                             }
-                            foreach (var mtsHTParTTC2T2 in mtsHTParTTC1T2)
+                            foreach (var mt in mtsHTParTTC3Taux)
                             {
-                                AddMontantFacture(mtsHTParTTC2T2.Key, mtsHTParTTC2T2.Value, 2 + (mtsHTParTTC2T2.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
+                                AddMontantFacture(mt.Key, mt.Value, 2 + (mt.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
                                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 3)
                                 {
                                     return true;
                                 }
                             }
-                            foreach (var mtsHTParTTC2T3 in mtsHTParTTC1T3)
+                            foreach (var mt in mtsHTParTTC4Taux)
                             {
-                                AddMontantFacture(mtsHTParTTC2T3.Key, mtsHTParTTC2T3.Value, 2 + (mtsHTParTTC2T3.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
+                                AddMontantFacture(mt.Key, mt.Value, 2 + (mt.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
                                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture))
                                 {
                                     return true;
@@ -203,11 +203,11 @@ namespace MIRF.Mirf.Modules
             return false;
         }
 
-        bool RecoTTCHTTVAParTTC(int nbTaux, Dictionary<int, HashSet<MontantHT>> mtsHTParTTC, Dictionary<int, List<int[]>> mtsHTParTTC2V,  ref Dictionary<Montant, HashSet<MontantHT>> mtsHTParTTCT2t1)
+        bool RecoTTCHTTVAParTTC(int nbTaux, Dictionary<int, HashSet<MontantHT>> mtsHTParTTC, Dictionary<int, List<int[]>> mtsHTParTTC2V,  ref Dictionary<Montant, HashSet<MontantHT>> mtsHTParTTCTauxZero)
         {
-            var mtsHTParTTC1T1 = new Dictionary<Montant, HashSet<MontantHT>>();
-            var mtsHTParTTC1T2 = new Dictionary<Montant, HashSet<MontantHT>>();
-            var mtsHTParTTC1T3 = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTC2Taux = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTC3Taux = new Dictionary<Montant, HashSet<MontantHT>>();
+            var mtsHTParTTC4Taux = new Dictionary<Montant, HashSet<MontantHT>>();
 
             // Only recognised TTC values are tried here; RecoTTCHTTVAParChiffres later widens this
             // to every number.
@@ -217,9 +217,9 @@ namespace MIRF.Mirf.Modules
                 var montantsht = RecoTTCHTTVA1taux(ttc, mtsHTParTTC);
                 // The zero-rate sets from the single-rate search are passed back through the ref
                 // argument. The caller adds them only if nothing else succeeds.
-                if (montantsht.Count > 0 && !mtsHTParTTCT2t1.ContainsKey(ttc))
+                if (montantsht.Count > 0 && !mtsHTParTTCTauxZero.ContainsKey(ttc))
                 {
-                    mtsHTParTTCT2t1.Add(ttc, montantsht);
+                    mtsHTParTTCTauxZero.Add(ttc, montantsht);
                 }
                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 1)
                 {
@@ -232,9 +232,9 @@ namespace MIRF.Mirf.Modules
                         mtsHTParTTC2V = RecoTTCHTTVAGetMontants2V(mtsHTParTTC);
                     }
                     montantsht = RecoTTCHTTVA2taux(ttc, mtsHTParTTC, mtsHTParTTC2V);
-                    if (montantsht.Count > 0 && !mtsHTParTTC1T1.ContainsKey(ttc))
+                    if (montantsht.Count > 0 && !mtsHTParTTC2Taux.ContainsKey(ttc))
                     {
-                        mtsHTParTTC1T1.Add(ttc, montantsht);
+                        mtsHTParTTC2Taux.Add(ttc, montantsht);
                     }
                     if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 2)
                     {
@@ -244,9 +244,9 @@ namespace MIRF.Mirf.Modules
                     {
 
                         montantsht =  RecoTTCHTTVA3taux(ttc, mtsHTParTTC, mtsHTParTTC2V);
-                        if (montantsht.Count > 0 && !mtsHTParTTC1T2.ContainsKey(ttc))
+                        if (montantsht.Count > 0 && !mtsHTParTTC3Taux.ContainsKey(ttc))
                         {
-                            mtsHTParTTC1T2.Add(ttc, montantsht);
+                            mtsHTParTTC3Taux.Add(ttc, montantsht);
                         }
                         if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 3)
                         {
@@ -255,15 +255,15 @@ namespace MIRF.Mirf.Modules
                         if (nbTaux != 3)
                         {
                             montantsht =  RecoTTCHTTVA4taux(ttc, mtsHTParTTC, mtsHTParTTC2V);
-                            if (montantsht.Count > 0 && !mtsHTParTTC1T3.ContainsKey(ttc))
+                            if (montantsht.Count > 0 && !mtsHTParTTC4Taux.ContainsKey(ttc))
                             {
-                                mtsHTParTTC1T3.Add(ttc, montantsht);
+                                mtsHTParTTC4Taux.Add(ttc, montantsht);
                             }
                             if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture))
                             {
                                 return true;
                             }
-                            foreach (var mt in mtsHTParTTC1T1)
+                            foreach (var mt in mtsHTParTTC2Taux)
                             {
                                 AddMontantFacture(mt.Key, mt.Value, 2 + (mt.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
                                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 2)
@@ -271,7 +271,7 @@ namespace MIRF.Mirf.Modules
                                     return true;
                                 }
                             }
-                            foreach (var mt in mtsHTParTTC1T2)
+                            foreach (var mt in mtsHTParTTC3Taux)
                             {
                                 AddMontantFacture(mt.Key, mt.Value, 2 + (mt.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
                                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture) && Data._tauxDetecte.Count <= 3)
@@ -279,7 +279,7 @@ namespace MIRF.Mirf.Modules
                                     return true;
                                 }
                             }
-                            foreach (var mt in mtsHTParTTC1T3)
+                            foreach (var mt in mtsHTParTTC4Taux)
                             {
                                 AddMontantFacture(mt.Key, mt.Value, 2 + (mt.Value.Count == Data._tauxDetecte.Count ? 2 : 0));
                                 if (Data.montantsFacture.Count > 0 && ForcePresent(Data.montantsFacture))
@@ -337,7 +337,7 @@ namespace MIRF.Mirf.Modules
 
         Dictionary<int, HashSet<MontantHT>> RecoTTCHTTVAGetMontants(TauxTVA[] tauxvalide)
         {
-            var mts2HT0 = new Dictionary<int, HashSet<MontantHT>>();
+            var mtsHTParTTC = new Dictionary<int, HashSet<MontantHT>>();
 
             // Any recognised number may act as an HT or a tax, not only values in the HT and TVA
             // zones.
@@ -367,7 +367,7 @@ namespace MIRF.Mirf.Modules
                         // Expected tax = HT * rate / 10000, cut to an integer. Example: HT 10000
                         // at rate 550 gives 550. A candidate must lie within 4 units of this,
                         // because the test below is strict with 5.
-                        mttva = (int)((decimal)iHt.value * ((decimal)taux.taux / 10000));
+                        mttva = (int)(iHt.value * ((decimal)taux.taux / 10000));
                         // A value cannot be its own tax: the tax must start at a different text
                         // position from the HT, unless it is a forced zone.
                         montantsTVA = itva.Where(T => T.value > mttva - 5 && T.value < mttva + 5 && (T.position.nbocrdebut != iHt.position.nbocrdebut || T.bForce)).ToArray(); // on cherche le montant TVA
@@ -399,7 +399,7 @@ namespace MIRF.Mirf.Modules
                         // This re-checks the chosen tax against the rate with a tolerance of 10
                         // (inclusive here). The integer cut above can put the nearest candidate
                         // just outside it on small HT amounts. A zero HT only pairs with a zero tax.
-                        if (iHt.value == 0 ? montantTVA.value == 0 : Math.Abs(taux.taux - Math.Abs((decimal)montantTVA.value / ((decimal)iHt.value / 10000))) <= 10)
+                        if (iHt.value == 0 ? montantTVA.value == 0 : Math.Abs(taux.taux - Math.Abs(montantTVA.value / ((decimal)iHt.value / 10000))) <= 10)
                         {
 
 
@@ -408,11 +408,11 @@ namespace MIRF.Mirf.Modules
                             // unit is never matched.
                             int ttc = montantTVA.value + iHt.value;
 
-                            var l = mts2HT0.ContainsKey(ttc) ? mts2HT0[ttc] : new HashSet<MontantHT>();
+                            var l = mtsHTParTTC.ContainsKey(ttc) ? mtsHTParTTC[ttc] : new HashSet<MontantHT>();
 
                             l.Add(new MontantHT(iHt, montantTVA, taux.taux));
 
-                            mts2HT0[ttc] = l;
+                            mtsHTParTTC[ttc] = l;
 
                         }
 
@@ -422,7 +422,7 @@ namespace MIRF.Mirf.Modules
 
             // Keys are ordered from highest TTC to lowest. The pruning in RecoTTCHTTVA3taux and
             // RecoTTCHTTVA4taux takes the first keys as the largest.
-            return mts2HT0.OrderByDescending(T => T.Key).ToDictionary(T => T.Key, T => T.Value);
+            return mtsHTParTTC.OrderByDescending(T => T.Key).ToDictionary(T => T.Key, T => T.Value);
         }
 
         void RecoParApprentissage(int nbTauxMax)
@@ -493,7 +493,7 @@ namespace MIRF.Mirf.Modules
             // The rate is computed in the same unit as TauxTVA.taux: TVA / (HT / 10000). Example:
             // HT 10000 and TVA 2000 give 2000. Decimal is used here so a large HT does not
             // overflow the integer product. HT zero returns early above, before this division.
-            double tauxCalcule = (double)((decimal)tva.value / ((decimal)ht.value / 10000));
+            double tauxCalcule = (double)(tva.value / ((decimal)ht.value / 10000));
             // A zero tax gives a zero rate. It is kept only when the caller allows a zero-rate
             // pair, so a line with no tax is not paired with any HT by default.
             if (tauxCalcule == 0)
@@ -542,7 +542,6 @@ namespace MIRF.Mirf.Modules
             Montant rht1 = null;
             Montant rtva1 = null;
 
-            rht1 = null;
             positionMot textereconnu = Analyseur.GetTexte(HT0);
             if (textereconnu != null)
             {
@@ -577,7 +576,6 @@ namespace MIRF.Mirf.Modules
             Montant rtva1 = null;
             Montant rtva2 = null;
 
-            rht1 = rht2 = rtva1 = rtva2 = null;
             positionMot textereconnu = Analyseur.GetTexte(HT0);
             if (textereconnu != null)
             {
@@ -659,7 +657,6 @@ namespace MIRF.Mirf.Modules
             Montant rtva1 = null;
             Montant rtva2 = null;
             Montant rtva3 = null;
-            rht1 = rht2 = rht3 = rtva1 = rtva2 = rtva3 = null;
             positionMot textereconnu = Analyseur.GetTexte(HT0);
             if (textereconnu != null)
             {
@@ -779,7 +776,6 @@ namespace MIRF.Mirf.Modules
             Montant rtva2 = null;
             Montant rtva3 = null;
             Montant rtva4 = null;
-            rht1 = rht2 = rht3 = rht4 = rtva1 = rtva2 = rtva3 = rtva4 = null;
             positionMot textereconnu = Analyseur.GetTexte(HT0);
             if (textereconnu != null)
             {
@@ -938,7 +934,7 @@ namespace MIRF.Mirf.Modules
         {
             // This ratio is in percent, so it is multiplied by 100 to reach the unit of
             // IsTauxValide. Example: TTC 12000 and HT 10000 give 20, then 2000.
-            var taux = (double)(ttc.value - ht.value) / (double)ht.value * 100;
+            var taux = (double)(ttc.value - ht.value) / ht.value * 100;
             if (IsTauxValide(taux * 100))
             {
                 return true;
@@ -1231,28 +1227,28 @@ namespace MIRF.Mirf.Modules
                 }
                 if (taux == 0 && GetTaux()?.Length == 1)
                 {
-                    taux = GetTauxValide(Convert.ToDouble(GetTaux()[0].taux));
+                    taux = GetTauxValide(GetTaux()[0].taux);
                 }
                 if (taux == 0)
                 {
-                    var nomtht = new MontantHT();
-                    nomtht.HT = new Montant(ttc.value, null);
-                    nomtht.TVA = new Montant(0, null);
-                    nomtht.taux = taux;
-                    montantsht.Add(nomtht);
+                    var mtht = new MontantHT();
+                    mtht.HT = new Montant(ttc.value, null);
+                    mtht.TVA = new Montant(0, null);
+                    mtht.taux = taux;
+                    montantsht.Add(mtht);
                 }
                 else
                 {
                     var tauxcalc = taux * 0.01;
-                    var httc = new MontantHT();
+                    var mtht = new MontantHT();
                     // Net and tax are derived from the TTC. Example: rate 2000 gives tauxcalc 20,
                     // and TTC 12000 gives HT 12000 / 120 * 100 = 10000 and TVA 12000 / 120 * 20 =
                     // 2000. Each is rounded on its own, so HT + TVA can differ from the TTC by one
                     // unit.
-                    httc.HT = new Montant((int)Math.Round(ttc.value / (100 + tauxcalc) * 100), null);
-                    httc.TVA = new Montant((int)Math.Round(ttc.value / (100 + tauxcalc) * tauxcalc), null);
-                    httc.taux = taux;
-                    montantsht.Add(httc);
+                    mtht.HT = new Montant((int)Math.Round(ttc.value / (100 + tauxcalc) * 100), null);
+                    mtht.TVA = new Montant((int)Math.Round(ttc.value / (100 + tauxcalc) * tauxcalc), null);
+                    mtht.taux = taux;
+                    montantsht.Add(mtht);
                 }
                 // The weight equals the number of lines, always 1 here, so these results lose to
                 // any recognised combination.
@@ -1344,16 +1340,16 @@ namespace MIRF.Mirf.Modules
 
         bool IsTauxZeroAutorise()
         {
-            var taux = false;
+            var autorise = false;
             if (Analyseur.tiersencours != null && Analyseur.tiersencours.tauxTVA != null && Analyseur.tiersencours.tauxTVA.Count > 0)
             {
-                taux = Analyseur.tiersencours.tauxTVA.Any(T => Analyseur.dateencours >= T.datedebutvalidité && Analyseur.dateencours <= T.datefinvalidité && T.taux == 0);
+                autorise = Analyseur.tiersencours.tauxTVA.Any(T => Analyseur.dateencours >= T.datedebutvalidité && Analyseur.dateencours <= T.datefinvalidité && T.taux == 0);
             }
             else if (Configuration.tauxTVA != null)
             {
-                taux = Configuration.tauxTVA.Any(T => Analyseur.dateencours >= T.datedebutvalidité && Analyseur.dateencours <= T.datefinvalidité && T.taux == 0);
+                autorise = Configuration.tauxTVA.Any(T => Analyseur.dateencours >= T.datedebutvalidité && Analyseur.dateencours <= T.datefinvalidité && T.taux == 0);
             }
-            return taux;
+            return autorise;
         }
         
         /// <summary>
@@ -1384,20 +1380,20 @@ namespace MIRF.Mirf.Modules
         {
 
             //on vérifie que le taux * le HT = TTC
-            var taux = (double)(ttc.value - ht.value) / (double)ht.value * 10000;
+            var taux = (double)(ttc.value - ht.value) / ht.value * 10000;
             if (IsTauxValide(taux))
             {
                 return GetTauxValide(taux);
             }
 
             //si les nombres reconnus vont être arrondis, variations possibles par demi nb ?
-            taux = (double)(ttc.value - (ht.value - 0.5)) / (ht.value - 0.5) * 10000;
+            taux = (ttc.value - (ht.value - 0.5)) / (ht.value - 0.5) * 10000;
             if (IsTauxValide(taux))
             {
                 return GetTauxValide(taux);
             }
 
-            taux = (double)(ttc.value - (ht.value + 0.5)) / (ht.value + 0.5) * 10000;
+            taux = (ttc.value - (ht.value + 0.5)) / (ht.value + 0.5) * 10000;
             if (IsTauxValide(taux))
             {
                 return GetTauxValide(taux);
@@ -1539,8 +1535,7 @@ namespace MIRF.Mirf.Modules
                     nbzoneforcetrouve++;
                 }
             }
-            var returnbool = nbzoneforcetrouve == nbzoneforce;
-            return returnbool;
+            return nbzoneforcetrouve == nbzoneforce;
         }
     }
 }
