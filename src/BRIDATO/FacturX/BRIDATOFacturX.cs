@@ -63,7 +63,7 @@ namespace BRIDATO.FacturX
         // constantes pour les format XML
         private const int FORMAT_DATE_VALIDE = 102;
         private const String FORMAT_SCHEMA_ID_TIERS = "0002";
-        private const String FORMAT_SHEMA_ID_TVA = "VA";
+        private const String FORMAT_SCHEMA_ID_TVA = "VA";
 
         // --------------------------------------------------------------------------------------
         // Analyse le fichier XML 
@@ -156,7 +156,7 @@ namespace BRIDATO.FacturX
                     vendeurID = "";
                 }
                 // The VAT identifier is the registration whose scheme is "VA", whatever its rank.
-                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID").Equals(FORMAT_SHEMA_ID_TVA))
+                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID").Equals(FORMAT_SCHEMA_ID_TVA))
                 {
                     vendeurIDTva = GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:SellerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']");
                 }
@@ -174,7 +174,7 @@ namespace BRIDATO.FacturX
                 {
                     acheteurID = "";
                 }
-                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID").Equals(FORMAT_SHEMA_ID_TVA))
+                if (GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']//@schemeID").Equals(FORMAT_SCHEMA_ID_TVA))
                 {
                     acheteurIDTva = GetTexteXML("//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']");
                 }

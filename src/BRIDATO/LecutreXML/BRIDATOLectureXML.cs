@@ -23,7 +23,7 @@ namespace BRIDATO.LecutreXML
 
         //Constante en lien avec le schema
         const string FORMAT_SCHEMA_ID_TIERS = "0002";
-        const string FORMAT_SHEMA_ID_TVA = "VA";
+        const string FORMAT_SCHEMA_ID_TVA = "VA";
 
         //Liste des articles
         private List<MIRF.BRIDATOMirf.Article> listeArticle;
@@ -52,7 +52,7 @@ namespace BRIDATO.LecutreXML
 
         //String pour Namespace
         private string namespaceTypeFacture, namespaceDateEmission, namespaceAcheteurRS, namespaceNumFacture, namespaceVendeurRS,
-                        namespaceVendeurID, namespaceAcheteurID, namespaceVendeurIDTva, namesapceAcheteurIDTva, namespaceTotalMontantTTC,
+                        namespaceVendeurID, namespaceAcheteurID, namespaceVendeurIDTva, namespaceAcheteurIDTva, namespaceTotalMontantTTC,
                         namespaceTotalMontantHT, namespaceTotalMontantTVA, namespaceMontantsHT, namespaceMontantsTVA, namespaceTauxTVA, namespaceDateEcheance,
                         schemeVendeurID, schemeVendeurIDTva, schemeAcheteurID, schemeAcheteurIDTva, nameSpaceMontantEcheance, nameSpaceTypePaiement;
 
@@ -121,7 +121,7 @@ namespace BRIDATO.LecutreXML
 
             namespaceAcheteurRS = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:Name";
             namespaceAcheteurID = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedLegalOrganization//ram:ID";
-            namesapceAcheteurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']";
+            namespaceAcheteurIDTva = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeAgreement//ram:BuyerTradeParty//ram:SpecifiedTaxRegistration//ram:ID[@schemeID='VA']";
 
             namespaceTotalMontantTTC = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeSettlement//ram:SpecifiedTradeSettlementHeaderMonetarySummation//ram:GrandTotalAmount";
             namespaceTotalMontantHT = "//rsm:SupplyChainTradeTransaction//ram:ApplicableHeaderTradeSettlement//ram:SpecifiedTradeSettlementHeaderMonetarySummation//ram:TaxBasisTotalAmount";
@@ -230,7 +230,7 @@ namespace BRIDATO.LecutreXML
 
             namespaceAcheteurRS = "//cac:AccountingCustomerParty//cac:Party//cac:PartyName//cbc:Name";
             namespaceAcheteurID = "//cac:AccountingCustomerParty//cac:Party//cac:PartyIdentification//cbc:ID";
-            namesapceAcheteurIDTva = "//cac:AccountingCustomerParty//cac:Party//cac:PartyTaxScheme/cbc:CompanyID";
+            namespaceAcheteurIDTva = "//cac:AccountingCustomerParty//cac:Party//cac:PartyTaxScheme/cbc:CompanyID";
 
             namespaceTotalMontantTTC = "//cac:LegalMonetaryTotal//cbc:TaxInclusiveAmount";
             namespaceTotalMontantHT = "//cac:LegalMonetaryTotal//cbc:TaxExclusiveAmount";
@@ -457,7 +457,7 @@ namespace BRIDATO.LecutreXML
                     {
                         vendeurID = "";
                     }
-                    if (GetTexteXML(schemeVendeurIDTva).Equals(FORMAT_SHEMA_ID_TVA))
+                    if (GetTexteXML(schemeVendeurIDTva).Equals(FORMAT_SCHEMA_ID_TVA))
                     {
                         vendeurIDTva = GetTexteXML(namespaceVendeurIDTva);
                     }
@@ -474,9 +474,9 @@ namespace BRIDATO.LecutreXML
                     {
                         acheteurID = "";
                     }
-                    if (GetTexteXML(schemeAcheteurIDTva).Equals(FORMAT_SHEMA_ID_TVA))
+                    if (GetTexteXML(schemeAcheteurIDTva).Equals(FORMAT_SCHEMA_ID_TVA))
                     {
-                        acheteurIDTva = GetTexteXML(namesapceAcheteurIDTva);
+                        acheteurIDTva = GetTexteXML(namespaceAcheteurIDTva);
                     }
                     else
                     {
@@ -542,7 +542,7 @@ namespace BRIDATO.LecutreXML
                     vendeurIDTva = GetTexteXML(namespaceVendeurIDTva);
 
                     acheteurID = GetTexteXML(namespaceAcheteurID);
-                    acheteurIDTva = GetTexteXML(namesapceAcheteurIDTva);
+                    acheteurIDTva = GetTexteXML(namespaceAcheteurIDTva);
                 }
 
                 //Recupération des montants des TVA
@@ -560,7 +560,7 @@ namespace BRIDATO.LecutreXML
                 montantEscompte = GetDoubleXml(nameSpaceMontantEscompte);
 
                 // This is null if reading any line throws.
-                listeArticle = GetMultipleTexteXML(nameSpaceDetailArticles);
+                listeArticle = GetArticlesXML(nameSpaceDetailArticles);
 
                 return true;
             }
@@ -994,7 +994,7 @@ namespace BRIDATO.LecutreXML
         /// This builds one Article per invoice line using the relative line paths. Any exception
         /// drops every line and returns null.
         /// </summary>
-        private List<MIRF.BRIDATOMirf.Article> GetMultipleTexteXML(string pathXML)
+        private List<MIRF.BRIDATOMirf.Article> GetArticlesXML(string pathXML)
         {
             try
             {
@@ -1210,14 +1210,14 @@ namespace BRIDATO.LecutreXML
         {
             try
             {
-                List<decimal> arrayString = new List<decimal>();
+                List<decimal> valeurs = new List<decimal>();
                 // A single unparsable entry makes the whole result null rather than skipping that
                 // entry.
                 foreach (XmlNode item in factureXml.DocumentElement.SelectNodes(pathXML, namespaceFichierXml))
                 {
-                    arrayString.Add(Convert.ToDecimal(item.InnerText, new CultureInfo("en-US")));
+                    valeurs.Add(Convert.ToDecimal(item.InnerText, new CultureInfo("en-US")));
                 }
-                return arrayString;
+                return valeurs;
             }
             catch
             {
@@ -1234,12 +1234,12 @@ namespace BRIDATO.LecutreXML
         {
             try
             {
-                List<double> arrayString = new List<double>();
+                List<double> valeurs = new List<double>();
                 foreach (XmlNode item in factureXml.DocumentElement.SelectNodes(pathXML, namespaceFichierXml))
                 {
-                    arrayString.Add(Convert.ToDouble(item.InnerText, new CultureInfo("en-US")));
+                    valeurs.Add(Convert.ToDouble(item.InnerText, new CultureInfo("en-US")));
                 }
-                return arrayString;
+                return valeurs;
             }
             catch
             {
