@@ -205,15 +205,15 @@ namespace MIRF
             var mot = _analyseur.Data.Chiffres.Where(T => T.value == montant).OrderByDescending(T => T.position.nbocrfin).Select(T => T.position).FirstOrDefault();
             if (mot == null)
             {// si pas trouvé on cree la position  
-                var ClefProbable = _analyseur.RechMotCle(montant.ToString(), false);
-                if (ClefProbable != null)
+                var positionsProbables = _analyseur.RechMotCle(montant.ToString(), false);
+                if (positionsProbables != null)
                 {
                     if (_analyseur.Configuration.MotsTTC.Count == 1)
                     {
                         var posMot = _analyseur.RechMotCle(_analyseur.Configuration.MotsTTC.First(), false).FirstOrDefault();
 
                         if (posMot != null)
-                            mot = ClefProbable.OrderBy(X => Utils.CalculDistance(X, posMot)).FirstOrDefault();
+                            mot = positionsProbables.OrderBy(X => Utils.CalculDistance(X, posMot)).FirstOrDefault();
                     }
 
                 }
@@ -302,9 +302,9 @@ namespace MIRF
         public void DefiniPiece(string numeroPiece)
         {
             positionMot mot = null;
-            var potentialsMotCleTvaTrouves = _analyseur.RechMotCle(numeroPiece);
-            if (potentialsMotCleTvaTrouves != null && potentialsMotCleTvaTrouves.Length > 0)
-                mot = potentialsMotCleTvaTrouves.OrderBy(T => T.nbocrdebut).FirstOrDefault();
+            var motsTrouves = _analyseur.RechMotCle(numeroPiece);
+            if (motsTrouves != null && motsTrouves.Length > 0)
+                mot = motsTrouves.OrderBy(T => T.nbocrdebut).FirstOrDefault();
 
             if (mot == null) return;
 
@@ -1452,20 +1452,20 @@ namespace MIRF
 
                 }
 
-                public positionApprentissageHTTVA(positionApprentissage Z, int t)
+                public positionApprentissageHTTVA(positionApprentissage zone, int taux)
                 {
-                    this.Zone = Z;
-                    this.taux = t;
+                    this.Zone = zone;
+                    this.taux = taux;
                 }
 
                 /// <summary>
                 /// Overwrites the page of the zone it is given; the zone object is not copied.
                 /// </summary>
-                public positionApprentissageHTTVA(positionApprentissage Z, int t, int page)
+                public positionApprentissageHTTVA(positionApprentissage zone, int taux, int page)
                 {
-                    this.Zone = Z;
+                    this.Zone = zone;
                     this.Zone.idPage = page;
-                    this.taux = t;
+                    this.taux = taux;
                 }
 
             }
