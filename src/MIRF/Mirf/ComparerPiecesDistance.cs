@@ -19,22 +19,22 @@ namespace MIRF.Mirf
         public double TrouvePlusProche(positionMotPiece mot)
         {
             int distance;
-            Rectangle mot1 = new Rectangle(mot.left, mot.top, mot.right - mot.left, mot.bottom - mot.top);
-            Rectangle mot2 = new Rectangle(mot.motClef.left, mot.motClef.top, mot.motClef.right - mot.motClef.left, mot.motClef.bottom - mot.motClef.top);
+            Rectangle cadrePiece = new Rectangle(mot.left, mot.top, mot.right - mot.left, mot.bottom - mot.top);
+            Rectangle cadreMotClef = new Rectangle(mot.motClef.left, mot.motClef.top, mot.motClef.right - mot.motClef.left, mot.motClef.bottom - mot.motClef.top);
 
-            int delta_x = Math.Abs(mot2.X + mot2.Width / 2 - (mot1.X + mot1.Width / 2));
-            int delta_y = Math.Abs(mot2.Y + mot2.Height / 2 - (mot1.Y + mot1.Height / 2));
+            int delta_x = Math.Abs(cadreMotClef.X + cadreMotClef.Width / 2 - (cadrePiece.X + cadrePiece.Width / 2));
+            int delta_y = Math.Abs(cadreMotClef.Y + cadreMotClef.Height / 2 - (cadrePiece.Y + cadrePiece.Height / 2));
 
             // Si le deuxième mot est dans la même colonne que le premier
-            if (delta_x < (mot1.Width + mot2.Width) / 2 && delta_y >= (mot1.Height + mot2.Height) / 2)
-                distance = delta_y - (mot1.Height + mot2.Height) / 2;
+            if (delta_x < (cadrePiece.Width + cadreMotClef.Width) / 2 && delta_y >= (cadrePiece.Height + cadreMotClef.Height) / 2)
+                distance = delta_y - (cadrePiece.Height + cadreMotClef.Height) / 2;
             // Si le 2ème mot est dans la même ligne que le premier
-            else if (delta_x >= (mot1.Width + mot2.Width) / 2 && delta_y < (mot1.Height + mot2.Height) / 2)
-                distance = delta_x - (mot1.Width + mot2.Width) / 2;
-            else if (delta_x >= (mot1.Width + mot2.Width) / 2 && delta_y >= (mot1.Height + mot2.Height) / 2)
+            else if (delta_x >= (cadrePiece.Width + cadreMotClef.Width) / 2 && delta_y < (cadrePiece.Height + cadreMotClef.Height) / 2)
+                distance = delta_x - (cadrePiece.Width + cadreMotClef.Width) / 2;
+            else if (delta_x >= (cadrePiece.Width + cadreMotClef.Width) / 2 && delta_y >= (cadrePiece.Height + cadreMotClef.Height) / 2)
             {
-                int dx = delta_x - (mot1.Width + mot2.Width) / 2;
-                int dy = delta_y - (mot1.Height + mot2.Height) / 2;
+                int dx = delta_x - (cadrePiece.Width + cadreMotClef.Width) / 2;
+                int dy = delta_y - (cadrePiece.Height + cadreMotClef.Height) / 2;
                 distance = (int)Math.Sqrt(dx * dx + dy * dy);
             }
             else

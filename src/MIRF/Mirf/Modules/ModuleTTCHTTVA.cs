@@ -324,9 +324,9 @@ namespace MIRF.Mirf.Modules
                     }
                     else
                     {
-                        var L = new List<int[]>();
-                        L.Add(new int[] { mtsTTC0.Key, mtsTTC1.Key });
-                        mtsHTParTTC2V.Add(somme, L);
+                        var paires = new List<int[]>();
+                        paires.Add(new int[] { mtsTTC0.Key, mtsTTC1.Key });
+                        mtsHTParTTC2V.Add(somme, paires);
                     }
                 }
             }
